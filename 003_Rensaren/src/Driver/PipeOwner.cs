@@ -1,0 +1,84 @@
+using Microsoft.Win32.SafeHandles;
+using System;
+using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+
+namespace Rensaren.Driver {
+    /// <summary>
+    /// The client's half of the owner check: before a dialed pipe is trusted, it must belong to this
+    /// account, to Administrators, or be served by a process running under this account.
+    /// </summary>
+    internal static class PipeOwner {
+        public static bool IsCurrentUser(NamedPipeClientStream pipe) {
+            using (WindowsIdentity current = WindowsIdentity.GetCurrent()) {
+                // Without a user SID there is nothing to compare against, so the check fails
+                // rather than matching a null.
+                if (current.User == null) return false;
+                var administrators = new SecurityIdentifier(
+                    WellKnownSidType.BuiltinAdministratorsSid, null);
+                // Any one of the three conditions is enough; they are tried from cheapest to most
+                // expensive.
+                return OwnerIs(pipe, current.User)
+                    || OwnerIs(pipe, administrators)
+                    || ServerProcessUserIs(pipe, current.User);
+            }
+        }
+
+        private static bool OwnerIs(NamedPipeClientStream pipe, SecurityIdentifier user) {
+            try {
+                // An owner that does not come back as a SecurityIdentifier fails the pattern and
+                // counts as a mismatch.
+                return pipe.GetAccessControl()
+                    .GetOwner(typeof(SecurityIdentifier)) is SecurityIdentifier owner
+                    && owner.Equals(user);
+            } catch (Exception) {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Does the process at the other end of an already-connected pipe run under this account?
+        /// Comparison is on the SID only; any failure along the way reads as no.
+        /// </summary>
+        private static bool ServerProcessUserIs(NamedPipeClientStream pipe, SecurityIdentifier user) {
+            try {
+                uint serverProcess;
+                // Asks for the process ID of the server end of this connected handle.
+                if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out serverProcess))
+                    return false;
+                using (SafeProcessHandle process = OpenProcess(
+                        ProcessQueryLimitedInformation, false, serverProcess)) {
+                    if (process.IsInvalid) return false;
+                    SafeAccessTokenHandle token;
+                    if (!OpenProcessToken(process, TokenQuery, out token))
+                        return false;
+                    using (token) {
+                        // WindowsIdentity duplicates the token, so disposing `token` afterwards is
+                        // still correct.
+                        using (var identity = new WindowsIdentity(token.DangerousGetHandle())) {
+                            return identity.User != null && identity.User.Equals(user);
+                        }
+                    }
+                }
+            } catch (Exception) {
+                return false;
+            }
+        }
+
+        private const uint ProcessQueryLimitedInformation = 0x1000;
+        private const uint TokenQuery = 0x0008;
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GetNamedPipeServerProcessId(
+            SafePipeHandle pipe, out uint serverProcessId);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern SafeProcessHandle OpenProcess(
+            uint access, bool inherit, uint processId);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool OpenProcessToken(
+            SafeProcessHandle process, uint access, out SafeAccessTokenHandle token);
+    }
+}
