@@ -30,7 +30,7 @@ namespace Rensaren.Driver {
                 // that into null.
                 pipe.Connect((int)Timeout.TotalMilliseconds);
                 // A pipe that connected but fails the owner check is closed, not returned.
-                if (PipeOwner.IsCurrentUser(pipe))
+                if (PipeOwner.IsCurrentUser(pipe, endpoint.PipeName))
                     return pipe;
                 pipe.Dispose();
                 return null;

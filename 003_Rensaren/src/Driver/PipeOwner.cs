@@ -10,7 +10,10 @@ namespace Rensaren.Driver {
     /// account, to Administrators, or be served by a process running under this account.
     /// </summary>
     internal static class PipeOwner {
-        public static bool IsCurrentUser(NamedPipeClientStream pipe) {
+        public static bool IsCurrentUser(NamedPipeClientStream pipe, string pipeName) {
+            // Off Windows the pipe is a Unix socket in the temporary folder, and the account that
+            // created it owns the file; there is no token to ask.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) return SocketOwnerIsCurrentUser(pipeName);
             using (WindowsIdentity current = WindowsIdentity.GetCurrent()) {
                 // Without a user SID there is nothing to compare against, so the check fails
                 // rather than matching a null.
@@ -61,6 +64,17 @@ namespace Rensaren.Driver {
                         }
                     }
                 }
+            } catch (Exception) {
+                return false;
+            }
+        }
+
+        private static bool SocketOwnerIsCurrentUser(string pipeName) {
+            try {
+                var socket = new Mono.Unix.UnixFileInfo(
+                    System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CoreFxPipe_" + pipeName));
+                return socket.FileType == Mono.Unix.FileTypes.Socket
+                    && socket.OwnerUserId == Mono.Unix.Native.Syscall.getuid();
             } catch (Exception) {
                 return false;
             }
