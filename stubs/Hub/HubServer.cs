@@ -109,7 +109,7 @@ namespace Rensaren.Hub {
                         NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     pipe.WaitForConnection();
                 } catch (Exception error) {
-                    _log.WriteLine("!! the pipe failed: " + error.Message);
+                    if (!_stopped) _log.WriteLine("!! the pipe failed: " + error.Message);
                     return;
                 }
                 if (_stopped) { pipe.Dispose(); return; }
