@@ -44,6 +44,70 @@ namespace Rensaren.ExcelDriver {
 
         public bool Protected { get { return _sheet.ProtectContents; } }
 
+        public CellRange UsedRange {
+            get {
+                var used = _sheet.UsedRange;
+                var range = Bounds(used);
+                // Excel gives A1 as the used range of an empty sheet; it is only used when A1
+                // holds something.
+                if (range.Cells == 1 && CellValues.IsEmpty(Get(used, "Formula"))) {
+                    return null;
+                }
+                return range;
+            }
+        }
+
+        public IList<CellRange> ErrorAreas() {
+            var areas = new List<CellRange>();
+            if (UsedRange == null) {
+                return areas;
+            }
+            // Errors can be results of formulas or constants typed in; both are looked for.
+            foreach (var type in new[] { Excel.XlCellType.xlCellTypeFormulas, Excel.XlCellType.xlCellTypeConstants }) {
+                var found = Special(_sheet.UsedRange, type, Excel.XlSpecialCellsValue.xlErrors);
+                if (found == null) {
+                    continue;
+                }
+                foreach (Excel.Range area in found.Areas) {
+                    areas.Add(Bounds(area));
+                }
+            }
+            return areas;
+        }
+
+        public bool HasValidation(CellRange range) {
+            // Asked of the whole sheet, because SpecialCells on a single cell looks at the whole
+            // used range instead.
+            var found = Special(_sheet.Cells, Excel.XlCellType.xlCellTypeAllValidation, System.Type.Missing);
+            if (found == null) {
+                return false;
+            }
+            foreach (Excel.Range area in found.Areas) {
+                if (Bounds(area).Intersect(range) != null) {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The cells of a kind, or null where there are none: Excel says so with an error rather
+        /// than with an empty range.
+        /// </summary>
+        private static Excel.Range Special(Excel.Range within, Excel.XlCellType type, object value) {
+            try {
+                return within.SpecialCells(type, value);
+            } catch (System.Runtime.InteropServices.COMException caught) when (caught.ErrorCode == HresultNoCells) {
+                return null;
+            }
+        }
+
+        private static CellRange Bounds(Excel.Range range) {
+            return new CellRange(range.Row, range.Column,
+                range.Row + range.Rows.Count - 1, range.Column + range.Columns.Count - 1);
+        }
+
+
         public bool HasArrayFormula(CellRange range) {
             // Any answer other than a plain false counts as having an array formula, so a mixed
             // range reported as null also counts.
