@@ -178,6 +178,34 @@ namespace Rensaren.WordDriver
             return null;
         }
 
+        // The connection the add-in's shell made. Documents that arrive are told to it from now on,
+        // connected or not, so that a verdict of an earlier attempt is dropped.
+        public void Attach(DriverConnection connection)
+        {
+            _connection = connection;
+            _word.DocumentOpen += OnDocumentArrived;
+            _word.NewDocument += OnDocumentArrived;
+        }
+
+        // Word's events reach the connection only while it is connected.
+        public void Subscribe(Action changed)
+        {
+            _changed = changed;
+            _word.DocumentChange += OnDocumentChange;
+            _word.DocumentBeforeClose += OnBeforeClose;
+            _word.WindowActivate += OnWindowActivate;
+        }
+
+        public void Unsubscribe()
+        {
+            _word.DocumentChange -= OnDocumentChange;
+            _word.DocumentBeforeClose -= OnBeforeClose;
+            _word.WindowActivate -= OnWindowActivate;
+            _changed = null;
+            // A close still settling would otherwise report to a connection that is gone.
+            if (_settle != null) _settle.Stop();
+        }
+
         private void OnDocumentChange() { if (_changed != null) _changed(); }
 
         private void OnBeforeClose(Document document, ref bool cancel)

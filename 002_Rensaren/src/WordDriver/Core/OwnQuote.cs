@@ -185,7 +185,7 @@ namespace Rensaren.WordDriver.Core
             if (where.Outcome == Located.Ambiguous)
                 return new OwnLocation { Code = "ambiguous_text" };
             // Any outcome besides found, not found and ambiguous is refused as in the way.
-            if (where.Outcome != Located.Found)
+            if (where.Outcome != Located.Matched)
                 return new OwnLocation { Code = "revision_in_the_way" };
 
             foreach (PendingChange change in changes)
