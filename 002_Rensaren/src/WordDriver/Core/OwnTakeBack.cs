@@ -42,7 +42,7 @@ namespace Rensaren.WordDriver.Core
             // Arguments are swapped so a later start sorts first; on a tie the higher rank sorts
             // first, so insertions come before deletions.
             int later = startB.CompareTo(startA);
-            return later != 0 ? later : Rank(kindA).CompareTo(Rank(kindB));
+            return later != 0 ? later : Rank(kindB).CompareTo(Rank(kindA));
         }
 
         private static int Rank(string kind)

@@ -871,11 +871,6 @@ namespace Microsoft.Office.Interop.Word
             [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
             [return: MarshalAs(UnmanagedType.Interface)]
             get;
-            [DispId(5)]
-            [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
-            [param: In()]
-            [param: MarshalAs(UnmanagedType.Interface)]
-            set;
         }
 
         [DispId(7)]
@@ -965,11 +960,6 @@ namespace Microsoft.Office.Interop.Word
             [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
             [return: MarshalAs(UnmanagedType.Interface)]
             get;
-            [DispId(310)]
-            [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
-            [param: In()]
-            [param: MarshalAs(UnmanagedType.Interface)]
-            set;
         }
 
         /// <summary>
@@ -1235,6 +1225,25 @@ namespace Microsoft.Office.Interop.Word
             [return: MarshalAs(UnmanagedType.Interface)]
             get;
         }
+
+        /// <summary>
+        /// What a formatting revision changed, in Word's words, such as "Formatted: Font: Bold".
+        /// </summary>
+        [DispId(1011)]
+        string FormatDescription
+        {
+            [DispId(1011)]
+            [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        /// <summary>
+        /// Takes the change back: an insertion's text goes, a deletion's text stays.
+        /// </summary>
+        [DispId(102)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+        void Reject();
     }
 
     [ComImport()]
@@ -1352,13 +1361,6 @@ namespace Microsoft.Office.Interop.Word
             [param: MarshalAs(UnmanagedType.BStr)]
             set;
         }
-
-        /// <summary>
-        /// Takes the characters back to the formatting of their style.
-        /// </summary>
-        [DispId(100)]
-        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
-        void Reset();
     }
 
     [TypeIdentifierAttribute("00020905-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Word.WdExportFormat")]
@@ -1383,38 +1385,23 @@ namespace Microsoft.Office.Interop.Word
     }
 
     /// <summary>
-    /// Levels 1 to 9 are headings; body text is level 10.
+    /// Levels 1 to 9 are headings; body text is level 10, the one level named here.
     /// </summary>
     [TypeIdentifierAttribute("00020905-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Word.WdOutlineLevel")]
     public enum WdOutlineLevel
     {
-        wdOutlineLevel1 = 1,
-        wdOutlineLevel2 = 2,
-        wdOutlineLevel3 = 3,
-        wdOutlineLevel4 = 4,
-        wdOutlineLevel5 = 5,
-        wdOutlineLevel6 = 6,
-        wdOutlineLevel7 = 7,
-        wdOutlineLevel8 = 8,
-        wdOutlineLevel9 = 9,
         wdOutlineLevelBodyText = 10,
     }
 
     [TypeIdentifierAttribute("00020905-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Word.WdProtectionType")]
     public enum WdProtectionType
     {
-        wdNoProtection = -1,
         wdAllowOnlyRevisions = 0,
     }
 
     [TypeIdentifierAttribute("00020905-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Word.WdRevisionType")]
     public enum WdRevisionType
     {
-        wdNoRevision = 0,
-        wdRevisionInsert = 1,
-        wdRevisionDelete = 2,
-        wdRevisionProperty = 3,
-        wdRevisionParagraphProperty = 10,
         wdRevisionMovedFrom = 14,
         wdRevisionMovedTo = 15,
     }
@@ -1422,7 +1409,6 @@ namespace Microsoft.Office.Interop.Word
     [TypeIdentifierAttribute("00020905-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Word.WdRevisionsMode")]
     public enum WdRevisionsMode
     {
-        wdBalloonRevisions = 0,
         wdInlineRevisions = 1,
         wdMixedRevisions = 2,
     }
@@ -1431,7 +1417,6 @@ namespace Microsoft.Office.Interop.Word
     public enum WdRevisionsView
     {
         wdRevisionsViewFinal = 0,
-        wdRevisionsViewOriginal = 1,
     }
 
     /// <summary>
@@ -1441,7 +1426,6 @@ namespace Microsoft.Office.Interop.Word
     public enum WdStoryType
     {
         wdMainTextStory = 1,
-        wdCommentsStory = 4,
     }
 }
 #pragma warning restore 1591
