@@ -164,6 +164,7 @@ namespace Rensaren.WordStandIn {
             Chars.RemoveAt(at);
             if (ch.Comment != null) Comments.Remove(ch.Comment);
             if (Chars.Count == 0 || Chars[Chars.Count - 1].C != Mark) Chars.Add(new Ch { C = Mark, Para = ch.Para ?? new ParaLook() });
+            else if (ch.C == Mark && at > 0 && Chars[at - 1].C != Mark) MarkAt(at).Para = ch.Para;
         }
 
         /// <summary>Inserts text; new characters take the look of the character before them.</summary>

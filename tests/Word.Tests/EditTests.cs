@@ -106,6 +106,18 @@ namespace Rensaren.WordDriver.Tests {
         }
 
         [Fact]
+        public void Rollback_OfABatchThatWroteNothing_LeavesTheEditBeforeIt() {
+            using (var s = new Session(Doc)) {
+                s.Connect();
+                Edit(s, Op("replace_text", 0, 1, "в срок", ",\"replacement\":\"вовремя\""));
+                string before = s.Run("print doc.txt");
+                var receipt = Edit(s, Op("format_paragraph", 0, 0, "Договор", ",\"style\":\"heading1\""), Op("replace_text", 1, 1, "нет такого", ",\"replacement\":\"x\""));
+                Assert.Equal("rolled_back", receipt["status"]);
+                Assert.Equal(before, s.Run("print doc.txt"));
+            }
+        }
+
+        [Fact]
         public void ForbiddenKind_IsRefusedBeforeAnythingRuns() {
             using (var s = new Session(Doc, forbid: "add_comment")) {
                 s.Connect();

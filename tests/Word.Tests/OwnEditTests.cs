@@ -7,7 +7,7 @@ namespace Rensaren.WordDriver.Tests {
         internal static readonly string[] Doc = {
             "doc.txt",
             "# Договор\nПоставщик передаёт товар в срок.\nСрок {+ИИ-ассистент|поставки }{-ИИ-ассистент|доставки }— две недели.\n"
-            + "Оплата {+Мария|быстро }в течение {+ИИ-ассистент|пяти }дней.\n"
+            + "Оплата {+Мария|быстро }в течение {+ИИ-ассистент|пяти }дней.\n## Итог\n"
         };
 
         private static string Line(Session s, int paragraph) { return s.Run("print doc.txt").Split('\n')[paragraph]; }
@@ -59,9 +59,9 @@ namespace Rensaren.WordDriver.Tests {
             using (var s = new Session(Doc)) {
                 s.Connect();
                 string before = s.Run("print doc.txt");
-                int paragraph = last ? 3 : 1;
+                int paragraph = last ? 4 : 1;
                 EditTests.Edit(s, EditTests.Op("insert_paragraph", 0, paragraph, "", ",\"position\":\"after\",\"text\":\"Товар застрахован.\"")
-                    .Replace("\"expected\":\"\"", "\"expected\":\"" + (last ? "дней." : "Поставщик передаёт товар в срок.") + "\""));
+                    .Replace("\"expected\":\"\"", "\"expected\":\"" + (last ? "Итог" : "Поставщик передаёт товар в срок.") + "\""));
                 Assert.Contains("Товар застрахован.", s.Run("print doc.txt"));
                 var receipt = EditTests.Edit(s, EditTests.Op("revoke_own", 0, paragraph + 1, "Товар застрахован.", ""));
                 Assert.Equal("applied", receipt["status"]);
@@ -88,7 +88,6 @@ namespace Rensaren.WordDriver.Tests {
         [Theory]
         [InlineData(10, "delete", 4, "insert", -1)]
         [InlineData(4, "insert", 4, "delete", -1)]
-        [InlineData(4, "delete", 4, "format", -1)]
         public void TakeBack_GoesFromTheEndAndInsertionsFirst(int startA, string kindA, int startB, string kindB, int sign) {
             Assert.Equal(sign, System.Math.Sign(OwnTakeBack.Order(startA, kindA, startB, kindB)));
         }

@@ -256,10 +256,12 @@ namespace Rensaren.WordDriver
             };
             if (wanted.HasParagraph)
             {
-                batch.Wrote = true;
+                batch.Wrote |= plan.Any;
                 Untracked(batch, untracked, delegate { Format(paragraph, null, wanted); });
             }
             bool changed = plan.Any || StyleName(paragraph) != style;
+            // A style the paragraph already had writes nothing, so there is nothing for an undo to take back.
+            batch.Wrote |= changed;
             Verify(document, before, from, to, !untracked, changed);
             IDictionary<string, object> result = Result(operation, from, to);
             result["changed"] = changed;
