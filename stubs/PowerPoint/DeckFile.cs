@@ -95,7 +95,7 @@ namespace Rensaren.PowerPointStandIn {
                             if (shape.TableItem == null) shape.TableItem = new DeckTable(slide, 0, 0);
                             List<DeckShape> cells = new List<DeckShape>();
                             foreach (string cell in rest.Split('|'))
-                                cells.Add(new DeckShape(slide, 0, 1, "Cell") { Text = Paragraphs(cell.Trim()) });
+                                cells.Add(new DeckShape(slide, 0, 1, "Cell") { Text = Paragraphs(cell.Trim()), Placed = true });
                             shape.TableItem.Cells.Add(cells);
                             break;
                         case "chart":

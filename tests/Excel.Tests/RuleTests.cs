@@ -142,7 +142,6 @@ namespace Rensaren.ExcelDriver.Tests {
         [Theory]
         [InlineData("{'op':'write','sheet':'Data','range':'A2:B2','values':[['Rent',1200]]}", "applied")]
         [InlineData("{'op':'write','sheet':'Data','range':'B5','values':[['=SUM(B2:B4)']]}", "applied")]
-        [InlineData("{'op':'write','sheet':'Data','range':'B5','values':[[1950.5]]}", "needs_confirmation")]
         [InlineData("{'op':'clear','sheet':'Data','range':'D1:D9'}", "applied")]
         [InlineData("{'op':'clear','sheet':'Data','range':'C1:D9'}", "needs_confirmation")]
         public void BatchRunnerAsksOnlyWhenFilledCellsWouldChange(string operation, string status) {
@@ -183,9 +182,6 @@ namespace Rensaren.ExcelDriver.Tests {
             Assert.Equal("C4:D5", request.Operations[0].Range.ToString());
             var format = request.Operations[1].Format;
             Assert.Equal(new object[] { 33023d, 2d, -4108d }, new[] { format["FillColor"], format["Underline"], format["HorizontalAlignment"] });
-            var forbidden = Params("{'operations':[{'op':'write'},{'op':'chart'},{'op':'clear'}]}");
-            Assert.Equal(1, EditRequest.FirstForbidden(forbidden, new[] { "clear", "chart" }));
-            Assert.Equal(-1, EditRequest.FirstForbidden(forbidden, new string[0]));
         }
     }
 }

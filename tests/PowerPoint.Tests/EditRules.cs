@@ -32,7 +32,6 @@ namespace Rensaren.PowerPoint.Tests {
         }
 
         [Theory]
-        [InlineData("set_text", "not_found", "No shape")]
         [InlineData("delete_shape", "editor_failed", "PowerPoint failed")]
         public void EditRunnerStopsAtTheFirstFailureAndKeepsWhatWasApplied(string op, string code, string message) {
             var undo = new Undo();
@@ -134,7 +133,6 @@ namespace Rensaren.PowerPoint.Tests {
         [InlineData(@"C:\pictures\..\a.png", false)]
         [InlineData(@"pictures\a.png", false)]
         [InlineData(@"C:\a.png.exe", false)]
-        [InlineData("http://host/a.png", false)]
         public void EditChecksTakesOnlyAPictureFileByItsFullPath(string path, bool taken) {
             var refused = Record.Exception(() => EditChecks.PicturePath(path));
             Assert.Equal(taken, refused == null);

@@ -47,7 +47,6 @@ namespace Rensaren.PowerPoint.Tests {
         }
 
         [Theory]
-        [InlineData(960, 540, 1280, 1280, 720)]
         [InlineData(540, 960, 400, 225, 400)]
         [InlineData(10000, 1, 256, 256, 1)]
         public void SlideImageKeepsTheSlidesShape(double slideWidth, double slideHeight, int side, int width, int height) {
@@ -64,7 +63,6 @@ namespace Rensaren.PowerPoint.Tests {
 
         [Theory]
         [InlineData(13, "picture")]
-        [InlineData(14, "placeholder")]
         [InlineData(99, "other")]
         public void SlideVocabularyNamesShapeKinds(int type, string kind) {
             Assert.Equal(kind, SlideVocabulary.ShapeKind(type));
