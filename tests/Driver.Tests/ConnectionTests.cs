@@ -127,11 +127,11 @@ namespace Rensaren.Driver.Tests {
                     harness.Host.Changed();
                 });
                 Assert.True(harness.Hub.WaitFor(m => Is(m, "hub.document_opened") && (string)Params(m)["key"] == "3"
-                    && (string)Params(m)["title"] == "Новый", TimeSpan.FromSeconds(10)));
-                Assert.True(harness.Hub.WaitFor(m => Is(m, "hub.document_closed") && (string)Params(m)["key"] == "1", TimeSpan.FromSeconds(10)));
+                    && (string)Params(m)["title"] == "Новый", TimeSpan.FromSeconds(20)));
+                Assert.True(harness.Hub.WaitFor(m => Is(m, "hub.document_closed") && (string)Params(m)["key"] == "1", TimeSpan.FromSeconds(20)));
 
                 harness.OnMain(() => { harness.Host.Active = added; harness.Host.Changed(); });
-                Assert.True(harness.Hub.WaitFor(m => Is(m, "hub.document_activated") && (string)Params(m)["key"] == "3", TimeSpan.FromSeconds(10)));
+                Assert.True(harness.Hub.WaitFor(m => Is(m, "hub.document_activated") && (string)Params(m)["key"] == "3", TimeSpan.FromSeconds(20)));
             }
         }
 

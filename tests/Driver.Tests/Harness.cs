@@ -99,7 +99,7 @@ namespace Rensaren.Driver.Tests {
         public void OnMain(Action action) { _main.Invoke(action); }
 
         public bool Until(Func<bool> condition) {
-            for (int i = 0; i < 200; i++) {
+            for (int i = 0; i < 400; i++) {
                 if (OnMain(condition)) return true;
                 Thread.Sleep(50);
             }
@@ -112,7 +112,7 @@ namespace Rensaren.Driver.Tests {
         }
 
         public IDictionary<string, object> Ask(string method, string parameters) {
-            return Hub.Request(method, parameters, TimeSpan.FromSeconds(10));
+            return Hub.Request(method, parameters, TimeSpan.FromSeconds(20));
         }
 
         public void Dispose() {

@@ -187,7 +187,8 @@ namespace Rensaren.Driver.Tests {
                 Assert.IsType<TimeoutException>(error.GetBaseException());
 
                 server.Disconnect();
-                for (int i = 0; i < 100 && !client.IsClosed; i++) System.Threading.Thread.Sleep(20);
+                // Closed is raised after IsClosed turns true, so the wait is for the event itself.
+                for (int i = 0; i < 250 && closed == 0; i++) System.Threading.Thread.Sleep(20);
                 client.Dispose();
                 Assert.True(client.IsClosed);
                 Assert.Equal(1, closed);
