@@ -72,6 +72,12 @@ namespace Rensaren.ExcelDriver.Tests {
             return Get(reply, "result") ?? Get(reply, "error");
         }
 
+        /// <summary>A workbook.edit of the given operations, as the hub sends it.</summary>
+        public IDictionary<string, object> Edit(string key, string operations, bool confirmed = false) {
+            return Request("workbook.edit", "{'key':'" + key + "','label':'Правка'" + (confirmed ? ",'confirmed':true" : "")
+                + ",'operations':[" + operations + "]}");
+        }
+
         public static string Method(IDictionary<string, object> message) {
             object method;
             return message.TryGetValue("method", out method) ? method as string : null;

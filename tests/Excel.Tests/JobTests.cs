@@ -15,11 +15,6 @@ namespace Rensaren.ExcelDriver.Tests {
             _fx = fx;
         }
 
-        private IDictionary<string, object> Edit(string key, string operations, bool confirmed = false) {
-            return _fx.Request("workbook.edit", "{'key':'" + key + "','label':'Правка'" + (confirmed ? ",'confirmed':true" : "")
-                + ",'operations':[" + operations + "]}");
-        }
-
         private static object Failure(IDictionary<string, object> result) {
             return ExcelFixture.Get(result, "failed")["code"];
         }
@@ -80,7 +75,7 @@ namespace Rensaren.ExcelDriver.Tests {
         [Fact]
         public void AppliesAnEditOverEmptyCellsAtOnce() {
             string name = _fx.Open("Sales");
-            var result = Edit(_fx.Key(name), "{'op':'write','sheet':'Sales','range':'E1','values':[['Note'],[5]]},"
+            var result = _fx.Edit(_fx.Key(name), "{'op':'write','sheet':'Sales','range':'E1','values':[['Note'],[5]]},"
                 + "{'op':'clear','sheet':'Sales','range':'F1:F3'},"
                 + "{'op':'format','sheet':'Sales','range':'A1:B1','format':{'bold':true,'fillColor':'#FF0000'}},"
                 + "{'op':'add_sheet','newSheet':'Summary'}");
@@ -97,12 +92,12 @@ namespace Rensaren.ExcelDriver.Tests {
             string name = _fx.Open("Sales");
             string key = _fx.Key(name);
             const string write = "{'op':'write','sheet':'Sales','range':'C2','values':[[99]]}";
-            var asked = Edit(key, write);
+            var asked = _fx.Edit(key, write);
             Assert.Equal("needs_confirmation", asked["status"]);
             var cell = (IDictionary<string, object>)((object[])asked["cells"])[0];
             Assert.Equal(new object[] { "C2", 10, 99 }, new[] { cell["a"], cell["was"], cell["now"] });
             Assert.Contains("C2: 10", _fx.Excel.Run("print " + name + "!Sales"));
-            Assert.Equal("applied", Edit(key, write, true)["status"]);
+            Assert.Equal("applied", _fx.Edit(key, write, true)["status"]);
             Assert.Contains("D2: 198  formula =C2*2", _fx.Excel.Run("print " + name + "!Sales"));
         }
 
@@ -112,7 +107,7 @@ namespace Rensaren.ExcelDriver.Tests {
         [InlineData("{'op':'write','sheet':'Data','range':'A0','values':[[1]]}", "invalid_operation")]
         public void RefusesABatchWithNothingChanged(string operation, string code) {
             string name = _fx.Open("Budget");
-            var result = Edit(_fx.Key(name), "{'op':'write','sheet':'Data','range':'H1','values':[['x']]}," + operation);
+            var result = _fx.Edit(_fx.Key(name), "{'op':'write','sheet':'Data','range':'H1','values':[['x']]}," + operation);
             Assert.Equal("rolled_back", result["status"]);
             Assert.Equal(code, Failure(result));
             Assert.DoesNotContain("H1:", _fx.Excel.Run("print " + name + "!Data"));
@@ -123,7 +118,7 @@ namespace Rensaren.ExcelDriver.Tests {
             var hub = _fx.Hub;
             try {
                 _fx.Hub = _fx.Connect(new[] { "clear" });
-                var result = Edit(_fx.Key("Budget1.txt"), "{'op':'write','sheet':'Data','range':'H1','values':[['x']]},"
+                var result = _fx.Edit(_fx.Key("Budget1.txt"), "{'op':'write','sheet':'Data','range':'H1','values':[['x']]},"
                     + "{'op':'clear','sheet':'Data','range':'A1'}");
                 Assert.Equal("forbidden_by_product", Failure(result));
                 Assert.Equal(1, ExcelFixture.Get(result, "failed")["index"]);
@@ -138,7 +133,7 @@ namespace Rensaren.ExcelDriver.Tests {
         [Fact]
         public void RibbonUndoTakesTheLastBatchBack() {
             string name = _fx.Open("Sales");
-            Edit(_fx.Key(name), "{'op':'write','sheet':'Sales','range':'E1','values':[['Note']]},"
+            _fx.Edit(_fx.Key(name), "{'op':'write','sheet':'Sales','range':'E1','values':[['Note']]},"
                 + "{'op':'format','sheet':'Sales','range':'A1','format':{'italic':true}},{'op':'add_sheet','newSheet':'Summary'}");
             Assert.Contains("Undo \"Отменить правку\" enabled - Отменить правку ассистента «Правка». Правок в истории: 1.", _fx.Excel.Run("ribbon"));
             Assert.Equal("pressed Undo", _fx.Excel.Run("press Undo"));
@@ -152,7 +147,7 @@ namespace Rensaren.ExcelDriver.Tests {
         [Fact]
         public void RibbonUndoAsksFirstWhenTheCellsChangedSince() {
             string name = _fx.Open("Sales");
-            Edit(_fx.Key(name), "{'op':'write','sheet':'Sales','range':'E1','values':[['Note']]}");
+            _fx.Edit(_fx.Key(name), "{'op':'write','sheet':'Sales','range':'E1','values':[['Note']]}");
             _fx.Excel.Run("type Sales!E1 mine");
             foreach (string answer in new[] { "no", "yes" }) {
                 var pressed = _fx.Excel.Post("press Undo", null);
@@ -166,7 +161,7 @@ namespace Rensaren.ExcelDriver.Tests {
         [Fact]
         public void ShowEditSelectsTheLastBatchsCells() {
             string name = _fx.Open("Sales");
-            Edit(_fx.Key(name), "{'op':'write','sheet':'Sales','range':'E1:E2','values':[['a'],['b']]},"
+            _fx.Edit(_fx.Key(name), "{'op':'write','sheet':'Sales','range':'E1:E2','values':[['a'],['b']]},"
                 + "{'op':'format','sheet':'Sales','range':'A1:B1','format':{'bold':true}},{'op':'add_sheet','newSheet':'Other'}");
             Assert.StartsWith(name + "!Other (active)", _fx.Excel.Run("print"));
             _fx.Excel.Run("press ShowEdit");

@@ -14,11 +14,6 @@ namespace Rensaren.ExcelDriver.Tests {
             _fx = fx;
         }
 
-        private IDictionary<string, object> Edit(string key, string operation, bool confirmed = false) {
-            return _fx.Request("workbook.edit", "{'key':'" + key + "','label':'Правка'" + (confirmed ? ",'confirmed':true" : "")
-                + ",'operations':[" + operation + "]}");
-        }
-
         [Theory]
         [InlineData("Sales", "{'op':'sort','sheet':'Sales','range':'A:C','keys':[{'column':'C','descending':true}],'header':true}", "C2: 12")]
         [InlineData("Sales", "{'op':'filter','sheet':'Sales','range':'A1:C5','column':'B','values':['Tea']}", "A3: Jan  (row hidden by the filter)")]
@@ -29,7 +24,7 @@ namespace Rensaren.ExcelDriver.Tests {
         [InlineData("Pivot", "{'op':'pivot','sheet':'Sales','range':'A1:C5','newSheet':'Pivot','layout':{'rows':['Product'],'values':[{'field':'Units'}]}}", "A4: Coffee\nB4: 16")]
         public void EachKindIsShownAndTakenBackByUndo(string sheet, string operation, string shown) {
             string name = _fx.Open("Sales");
-            Assert.Equal("applied", Edit(_fx.Key(name), operation)["status"]);
+            Assert.Equal("applied", _fx.Edit(_fx.Key(name), operation)["status"]);
             Assert.Contains(shown, _fx.Excel.Run("print " + name + "!" + sheet));
             _fx.Excel.Run("activate " + name);
             Assert.Equal("pressed Undo", _fx.Excel.Run("press Undo"));
@@ -40,10 +35,10 @@ namespace Rensaren.ExcelDriver.Tests {
         public void PivotEditIsAppliedAndUndoSaysItStays() {
             string name = _fx.Open("Sales");
             string key = _fx.Key(name);
-            Edit(key, "{'op':'pivot','sheet':'Sales','range':'A1:C5','newSheet':'Pivot','layout':{'rows':['Product'],'values':[{'field':'Units'}]}}");
+            _fx.Edit(key, "{'op':'pivot','sheet':'Sales','range':'A1:C5','newSheet':'Pivot','layout':{'rows':['Product'],'values':[{'field':'Units'}]}}");
             const string edit = "{'op':'pivot_edit','sheet':'Pivot','pivot':'Pivot','layout':{'columns':['Month']}}";
-            Assert.Equal("needs_confirmation", Edit(key, edit)["status"]);
-            var result = Edit(key, edit, true);
+            Assert.Equal("needs_confirmation", _fx.Edit(key, edit)["status"]);
+            var result = _fx.Edit(key, edit, true);
             Assert.Equal(new object[] { "the layout of pivot table Pivot on Pivot" }, result["noUndo"]);
             Assert.Contains("B3: Feb / sum Units", _fx.Excel.Run("print " + name + "!Pivot"));
             var pressed = _fx.Excel.Post("press Undo", null);
@@ -58,15 +53,15 @@ namespace Rensaren.ExcelDriver.Tests {
         [InlineData("{'op':'dropdown','sheet':'Sales','range':'B2:B3','source':'Tea'}", "the input rules already on Sales!B2:B3")]
         public void ReplacingAFilterOrDropdownIsReportedAsNoUndo(string operation, string kept) {
             string key = _fx.Key(_fx.Open("Sales"));
-            Assert.Equal("applied", Edit(key, operation)["status"]);
-            Assert.Equal(new object[] { kept }, Edit(key, operation)["noUndo"]);
-            Assert.Equal(new object[] { kept }, Edit(key, operation, true)["noUndo"]);
+            Assert.Equal("applied", _fx.Edit(key, operation)["status"]);
+            Assert.Equal(new object[] { kept }, _fx.Edit(key, operation)["noUndo"]);
+            Assert.Equal(new object[] { kept }, _fx.Edit(key, operation, true)["noUndo"]);
         }
 
         [Fact]
         public void PivotFromAMissingSheetIsRefusedWithNothingChanged() {
             string name = _fx.Open("Sales");
-            var result = Edit(_fx.Key(name), "{'op':'pivot','sheet':'Nope','range':'A1:C5','newSheet':'Pivot','layout':{'rows':['Product']}}");
+            var result = _fx.Edit(_fx.Key(name), "{'op':'pivot','sheet':'Nope','range':'A1:C5','newSheet':'Pivot','layout':{'rows':['Product']}}");
             Assert.Equal("no_such_sheet", ExcelFixture.Get(result, "failed")["code"]);
             Assert.Contains(name + ": Sales\n", _fx.Excel.Run("books") + "\n");
         }

@@ -86,10 +86,12 @@ namespace Rensaren.Driver.Core {
 
         private Task<object> Request(string method, object parameters, TimeSpan timeout) {
             var reply = new TaskCompletionSource<object>();
-            string id = Interlocked.Increment(ref _nextId).ToString(CultureInfo.InvariantCulture);
+            int number = Interlocked.Increment(ref _nextId);
+            // Pending replies are keyed by the id as Receive reads it back from the wire.
+            string id = number.ToString(CultureInfo.InvariantCulture);
             lock (_pending) _pending[id] = reply;
             if (!Send(new Dictionary<string, object> {
-                    { "jsonrpc", "2.0" }, { "id", double.Parse(id, CultureInfo.InvariantCulture) },
+                    { "jsonrpc", "2.0" }, { "id", (double)number },
                     { "method", method }, { "params", parameters } })) {
                 Fail(id, new IOException("The connection to the hub is closed"));
                 return reply.Task;
