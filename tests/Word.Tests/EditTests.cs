@@ -8,7 +8,7 @@ namespace Rensaren.WordDriver.Tests {
     public class EditTests {
         internal static readonly string[] Doc = {
             "doc.txt",
-            "# Договор\nПоставщик передаёт товар в срок.\nОплата {+Мария|быстро }в течение пяти дней.\nДень за днём, день за днём.\n"
+            "# Договор\nПоставщик передаёт товар в срок.\nОплата {+Мария|быстро }в течение пяти дней.\nДень за днём, день за днём.\n# Итог\n"
         };
 
         internal static string Op(string op, int index, int paragraph, string expected, string more) {
@@ -38,10 +38,11 @@ namespace Rensaren.WordDriver.Tests {
         public void InsertParagraph_PutsATrackedParagraphAfterItsAddress() {
             using (var s = new Session(Doc)) {
                 s.Connect();
-                var receipt = Edit(s, Op("insert_paragraph", 0, 1, "Поставщик передаёт товар в срок.", ",\"position\":\"after\",\"text\":\"Товар застрахован.\",\"bold\":true"));
+                var receipt = Edit(s, Op("insert_paragraph", 0, 3, "День за днём, день за днём.", ",\"position\":\"after\",\"text\":\"Товар застрахован.\",\"bold\":true"));
                 Assert.Equal("applied", receipt["status"]);
                 var lines = s.Run("print doc.txt").Split('\n');
-                Assert.Equal("2 (Normal) <b>{+ИИ-ассистент|Товар застрахован.¶}</b>", lines[2]);
+                // It carries the look of the paragraph it follows, not that of the heading after it.
+                Assert.Equal("4 (Normal) <b>{+ИИ-ассистент|Товар застрахован.}</b>", lines[4]);
                 Assert.Contains("Товар застрахован.:", ReadingTests.Summary(ReadingTests.Read(s, "{\"key\":\"1\",\"layer\":\"own\"}")));
             }
         }
@@ -56,6 +57,8 @@ namespace Rensaren.WordDriver.Tests {
                 Assert.Contains("в срок[ИИ-ассистент: Уточнить дату].", s.Run("print doc.txt"));
                 var comment = (IDictionary<string, object>)((object[])ReadingTests.Read(s, "{\"key\":\"1\",\"layer\":\"comments\"}")["comments"])[0];
                 Assert.Equal(new object[] { id, "ИИ-ассистент", "в срок" }, new[] { comment["id"], comment["author"], comment["scope"] });
+                var failed = (IDictionary<string, object>)Edit(s, Op("replace_text", 0, 1, "в срок.", ",\"replacement\":\"x\""))["failed"];
+                Assert.Equal("a comment's mark stands in the expected text", failed["message"]);
             }
         }
 
@@ -75,13 +78,20 @@ namespace Rensaren.WordDriver.Tests {
         public void Batch_AppliesEveryOperationInOrder() {
             using (var s = new Session(Doc)) {
                 s.Connect();
-                var receipt = Edit(s, Op("replace_text", 0, 1, "в срок", ",\"replacement\":\"вовремя\""),
-                    Op("add_comment", 1, 1, "Поставщик", ",\"text\":\"Кто?\""));
-                Assert.Equal(2, receipt["applied"]);
-                // The replacement's revisions stand one further on, past the comment's mark.
-                Assert.Equal(new object[] { 34, 47 }, new[] { Result(receipt, 0)["start"], Result(receipt, 0)["end"] });
-                Assert.Equal("1 (Normal) Поставщик[ИИ-ассистент: Кто?] передаёт товар {-ИИ-ассистент|в срок}{+ИИ-ассистент|вовремя}.",
-                    s.Run("print doc.txt").Split('\n')[1]);
+                var receipt = Edit(s, Op("format_text", 0, 3, "День за днём", ",\"bold\":true"),
+                    Op("replace_text", 1, 1, "в срок", ",\"replacement\":\"вовремя\""),
+                    Op("add_comment", 2, 1, "Поставщик", ",\"text\":\"Кто?\""),
+                    Op("insert_paragraph", 3, 1, "Поставщик", ",\"position\":\"before\",\"text\":\"Новый.\""));
+                Assert.Equal(4, receipt["applied"]);
+                Assert.Equal("2 (Normal) Поставщик[ИИ-ассистент: Кто?] передаёт товар {-ИИ-ассистент|в срок}{+ИИ-ассистент|вовремя}.",
+                    s.Run("print doc.txt").Split('\n')[2]);
+                // Every position in the answer is where document.read finds the change after the batch:
+                // the assistant's revisions are the new paragraph, the deletion, the insertion and the bold.
+                var own = ((object[])ReadingTests.Read(s, "{\"key\":\"1\",\"layer\":\"revisions\"}")["revisions"])
+                    .Cast<IDictionary<string, object>>().Where(r => (string)r["author"] == "ИИ-ассистент").ToList();
+                var comment = (IDictionary<string, object>)((object[])ReadingTests.Read(s, "{\"key\":\"1\",\"layer\":\"comments\"}")["comments"])[0];
+                Assert.Equal(new[] { own[3]["start"], own[3]["end"], own[1]["start"], own[2]["end"], comment["start"], comment["end"], own[0]["start"], own[0]["end"] },
+                    Enumerable.Range(0, 4).SelectMany(i => new[] { Result(receipt, i)["start"], Result(receipt, i)["end"] }));
             }
         }
 

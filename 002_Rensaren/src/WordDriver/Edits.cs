@@ -75,7 +75,8 @@ namespace Rensaren.WordDriver
                 }
                 if (failed == null)
                 {
-                    // Where each edit's revisions stand once the whole batch has run.
+                    // Where each edit's span stands once the whole batch has run, so that every position in
+                    // the answer counts in the document as the batch left it.
                     List<Span> finals = FinalSpans.Of(batch.Edits);
                     for (int i = 0; i < finals.Count; i++)
                     {
@@ -146,11 +147,11 @@ namespace Rensaren.WordDriver
             bool neighbourListed = neighbour.ListFormat.ListType != Word.WdListType.wdListNoNumbering;
             TextLook around = Looks(neighbour);
 
-            // The new paragraph brings its own mark, typed before the paragraph that follows it; only
-            // after the last paragraph, whose mark cannot move, is the mark typed before the new text.
-            int at = !operation.After ? neighbour.Start : last ? neighbour.End - 1 : neighbour.End;
+            // Before a paragraph the new one brings its own mark; after one it is typed at the end of its
+            // text, mark first, so that it carries that paragraph's look and stays where it stands.
+            int at = operation.After ? neighbour.End - 1 : neighbour.Start;
             batch.Wrote = true;
-            document.Range(at, at).Text = operation.After && last ? "\r" + operation.Text : operation.Text + "\r";
+            document.Range(at, at).Text = operation.After ? "\r" + operation.Text : operation.Text + "\r";
             int index = operation.After ? operation.Paragraph + 1 : operation.Paragraph;
             Word.Paragraph added = document.Paragraphs[index + 1];
             Word.Range written = added.Range;
@@ -201,7 +202,7 @@ namespace Rensaren.WordDriver
             result["id"] = id;
             // The comment's reference mark moves what stands after it by one position.
             Reported(batch, null, new AppliedEdit(place.To, 0, 1, 0));
-            return result;
+            return Reported(batch, result, new AppliedEdit(place.From, place.To - place.From, 0));
         }
 
         private static IDictionary<string, object> ExportPdf(Batch batch, EditOperation operation)
@@ -265,7 +266,7 @@ namespace Rensaren.WordDriver
             Verify(document, before, from, to, !untracked, changed);
             IDictionary<string, object> result = Result(operation, from, to);
             result["changed"] = changed;
-            return result;
+            return Reported(batch, result, new AppliedEdit(from, to - from, 0));
         }
 
         private static IDictionary<string, object> FormatText(Batch batch, EditOperation operation)
@@ -300,7 +301,7 @@ namespace Rensaren.WordDriver
             Verify(document, before, from, to, !untracked, plan.Any);
             IDictionary<string, object> result = Result(operation, from, to);
             result["changed"] = plan.Any;
-            return result;
+            return Reported(batch, result, new AppliedEdit(from, to - from, 0));
         }
 
         private static IDictionary<string, object> RewriteOwn(Batch batch, EditOperation operation)
@@ -332,8 +333,8 @@ namespace Rensaren.WordDriver
                 if (change.Own && change.Kind == "insert") ownInsertions.Add(new Span(change.Start, change.End));
             bool whole = OwnQuote.WholeOwnInsertion(new Span(where.From, where.To), text.Length, changes);
             bool markOwn = ownInsertions.Exists(span => span.From <= end - 1 && span.To >= end);
-            MarkTaken mark = OwnQuote.Mark(whole, markOwn, OwnQuote.RunsOn(ownInsertions, start),
-                operation.Paragraph == document.Paragraphs.Count - 1);
+            // A paragraph inserted after another follows the mark it was typed with, whichever paragraph it is.
+            MarkTaken mark = OwnQuote.Mark(whole, markOwn, OwnQuote.RunsOn(ownInsertions, start), true);
             int from = start + where.From;
             int to = start + where.To;
             if (mark == MarkTaken.Own) to = end;
@@ -474,13 +475,16 @@ namespace Rensaren.WordDriver
             List<Span> left = new List<Span>();
             foreach (PendingChange change in changes)
                 if (!change.Own && change.Adds) left.Add(change.Span);
-            foreach (int mark in Reading.CommentMarks(text)) left.Add(new Span(mark, mark + 1));
+            List<int> marks = Reading.CommentMarks(text);
+            foreach (int mark in marks) left.Add(new Span(mark, mark + 1));
             Location where = TextLocator.Locate(text, left, operation.Expected);
             switch (where.Outcome)
             {
                 case Located.NotFound: throw new Refusal("expected_text_not_found", "«" + operation.Expected + "» is not in paragraph " + operation.Paragraph);
                 case Located.Ambiguous: throw new Refusal("ambiguous_text", "«" + operation.Expected + "» stands more than once in paragraph " + operation.Paragraph);
-                case Located.NotAlone: throw new Refusal(InTheWay, "another author's insertion stands in the expected text");
+                case Located.NotAlone:
+                    throw new Refusal(InTheWay, (marks.Exists(mark => mark >= where.From && mark < where.To)
+                        ? "a comment's mark" : "another author's insertion") + " stands in the expected text");
                 case Located.NotEmpty: throw new Refusal(Changed, "paragraph " + operation.Paragraph + " is not empty");
             }
             foreach (PendingChange change in changes)
@@ -601,7 +605,8 @@ namespace Rensaren.WordDriver
             // Whether anything was written, so that an undo never takes back the person's own last step.
             public bool Wrote;
             public IList<string> Unrestored = new List<string>();
-            // The edits that added or removed text, in order, with the results that report them.
+            // Every edit that moves text or reports where it stands, in order, with the results that report
+            // them; text that an edit leaves where it was counts as kept, as a deletion's does.
             public List<AppliedEdit> Edits = new List<AppliedEdit>();
             public List<IDictionary<string, object>> Reports = new List<IDictionary<string, object>>();
         }
