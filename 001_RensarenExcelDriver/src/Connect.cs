@@ -82,8 +82,8 @@ namespace Rensaren.ExcelDriver {
         public string GetUndoSupertip(IRibbonControl control) {
             var edits = _host.ActiveEdits();
             var next = edits == null ? null : edits.History.Describe() as IDictionary<string, object>;
-            if (next == null) return "Правок ассистента, которые можно отменить, нет.";
-            return "Отменить правку ассистента «" + next["label"] + "». Правок в истории: " + next["batches"] + ".";
+            if (next == null) return Messages_.UndoNothing;
+            return string.Format(Messages_.UndoNext, next["label"], next["batches"]);
         }
 
         /// <summary>

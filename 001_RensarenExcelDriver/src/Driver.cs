@@ -58,5 +58,16 @@ namespace Rensaren.ExcelDriver {
         /// </summary>
         public const string UndoPartly =
             "Вернулось не всё: часть ячеек Excel восстановить не дал. Проверьте книгу.";
+
+        /// <summary>
+        /// The Undo button's tip when the active workbook has no batch of the assistant's to take back.
+        /// </summary>
+        public const string UndoNothing = "Правок ассистента, которые можно отменить, нет.";
+
+        /// <summary>
+        /// The Undo button's tip: the label of the batch it takes back, and how many batches the
+        /// history holds.
+        /// </summary>
+        public const string UndoNext = "Отменить правку ассистента «{0}». Правок в истории: {1}.";
     }
 }

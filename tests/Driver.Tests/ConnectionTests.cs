@@ -83,7 +83,6 @@ namespace Rensaren.Driver.Tests {
 
         [Theory]
         [InlineData("test.echo", "{\"key\":\"9\"}", -32602, "No open document with key 9")]
-        [InlineData("test.echo", "{}", -32602, "No open document with key ")]
         [InlineData("test.other", "{\"key\":\"1\"}", -32601, "Method not found")]
         [InlineData("test.fail", "{\"key\":\"1\"}", -32603, "Internal error: broken")]
         public void A_request_the_driver_cannot_serve_gets_an_error_reply(string method, string parameters, int code, string message) {

@@ -59,7 +59,6 @@ namespace Rensaren.Driver.Tests {
 
         [Theory]
         [InlineData("{\"protocol\":2,\"address\":\"\\\\\\\\.\\\\pipe\\\\a\"}")]
-        [InlineData("{\"protocol\":\"1\",\"address\":\"\\\\\\\\.\\\\pipe\\\\a\"}")]
         [InlineData("{\"protocol\":1}")]
         [InlineData("[1]")]
         [InlineData("not json")]

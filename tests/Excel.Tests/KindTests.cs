@@ -79,7 +79,8 @@ namespace Rensaren.ExcelDriver.Tests {
             sheet.Sort(CellRange.Parse("A2:C5"), new[] { new SortKey { Column = 1 }, new SortKey { Column = 3, Descending = true } }, false);
             Assert.Equal(new object[] { 12d, 9d, 10d, 7d }, sheet.Values(CellRange.Parse("C2:C5")).Cast<object>());
             sheet.Filter(CellRange.Parse("B1:C5"), 3, ">9", null);
-            Assert.Equal("filter B1:C5 column C >9", book.Sheets_[0].Filter.ToString());
+            // Column C is the range's second: the rows whose C is not above 9 are hidden.
+            Assert.Equal(new[] { false, true, false, true }, new[] { 2, 3, 4, 5 }.Select(book.Sheets_[0].RowHidden));
             Assert.True(sheet.HasFilter(CellRange.Parse("A1")));
             sheet.Dropdown(CellRange.Parse("D3:D4"), "a,b");
             Assert.Equal(new[] { false, true }, new[] { "E3", "D4:E9" }.Select(range => sheet.HasValidation(CellRange.Parse(range))));

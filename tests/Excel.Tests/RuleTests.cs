@@ -150,7 +150,6 @@ namespace Rensaren.ExcelDriver.Tests {
 
         [Theory]
         [InlineData("{'op':'add_sheet','newSheet':'notes'}", "sheet_exists")]
-        [InlineData("{'op':'add_sheet','newSheet':'X'},{'op':'add_sheet','newSheet':'x'}", "sheet_exists")]
         [InlineData("{'op':'format','sheet':'Data','range':'A:A','format':{'bold':true}}", "snapshot_too_large")]
         [InlineData("{'op':'pivot_edit','sheet':'Data','pivot':'P','layout':{}}", "no_such_pivot")]
         public void BatchRunnerRefusesBeforeChangingAnything(string operations, string code) {

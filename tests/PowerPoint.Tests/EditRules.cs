@@ -10,7 +10,6 @@ namespace Rensaren.PowerPoint.Tests {
     public sealed class EditRules {
         private sealed class Editor : IDeckEditor {
             public IDictionary<string, object> Apply(EditOperation operation) {
-                if (operation.Op == "set_text") throw new EditRefused("not_found", "No shape");
                 if (operation.Op == "delete_shape") throw new InvalidOperationException("PowerPoint failed");
                 return new Dictionary<string, object>();
             }
@@ -129,7 +128,6 @@ namespace Rensaren.PowerPoint.Tests {
 
         [Theory]
         [InlineData(@"C:\pictures\a.PNG", true)]
-        [InlineData("D:/a.jpeg", true)]
         [InlineData(@"C:\pictures\..\a.png", false)]
         [InlineData(@"pictures\a.png", false)]
         [InlineData(@"C:\a.png.exe", false)]

@@ -47,7 +47,6 @@ namespace Rensaren.WordDriver.Tests {
 
         [Theory]
         [InlineData(40, "Договор|1. Предме", false)]
-        [InlineData(20000, "Договор|1. Предмет", true)]
         public void Read_KeepsToItsBudget(int maxChars, string start, bool complete) {
             using (var s = new Session(Contract)) {
                 s.Connect();

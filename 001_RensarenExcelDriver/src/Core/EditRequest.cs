@@ -19,9 +19,6 @@ namespace Rensaren.ExcelDriver.Core
         /// <summary>The operations, in the order they run.</summary>
         public IList<EditOp> Operations = new List<EditOp>();
 
-        /// <summary>The longest label kept; a longer one is cut, never inside a character pair.</summary>
-        private const int MaxLabel = 64;
-
         /// <summary>The fields a format may set, as the request spells them and as CellFormat holds them.</summary>
         private static readonly Dictionary<string, string> FormatFields = new Dictionary<string, string>
         {
@@ -45,11 +42,6 @@ namespace Rensaren.ExcelDriver.Core
             var request = new EditRequest();
             request.Label = Get(parameters, "label") as string;
             if (string.IsNullOrWhiteSpace(request.Label)) { throw Invalid("label is required"); }
-            if (request.Label.Length > MaxLabel)
-            {
-                request.Label = request.Label.Substring(0,
-                    char.IsHighSurrogate(request.Label[MaxLabel - 1]) ? MaxLabel - 1 : MaxLabel);
-            }
 
             object confirmed = Get(parameters, "confirmed");
             if (confirmed != null && !(confirmed is bool)) { throw Invalid("confirmed is true or false"); }
@@ -210,7 +202,7 @@ namespace Rensaren.ExcelDriver.Core
                         value = (bool)value ? 2d : -4142d;
                         break;
                     case "FontSize":
-                        if (!(value is double) || (double)value < 1 || (double)value > 409) { throw Invalid("fontSize is a number from 1 to 409"); }
+                        if (!(value is double)) { throw Invalid("fontSize is a number"); }
                         break;
                     case "FontColor": case "FillColor":
                         value = Color(value as string, field.Key);

@@ -48,8 +48,6 @@ namespace Rensaren.PowerPointDriver {
         }
 
         public void Subscribe(Action changed) {
-            // A second Subscribe replaces the first, so PowerPoint's events are never hooked twice.
-            Unsubscribe();
             _changed = changed;
             _powerPoint.PresentationOpen += OnOpen;
             _powerPoint.AfterNewPresentation += OnOpen;

@@ -31,8 +31,6 @@ namespace Rensaren.Driver.Core {
             if (value == null) { text.Append("null"); return; }
             if (value is string) { Quote(text, (string)value); return; }
             if (value is bool) { text.Append((bool)value ? "true" : "false"); return; }
-            if (value is char) { Quote(text, value.ToString()); return; }
-            if (value is Enum) { Quote(text, value.ToString()); return; }
             if (value is double || value is float) {
                 double number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 // JSON has no NaN or infinity, so they go out as null.
