@@ -9,11 +9,13 @@ namespace Rensaren.Driver
 {
     /// <summary>
     /// Trust looks at the machinery, never the path. The pipe counts as the current
-    /// user's when any one of these holds:
+    /// user's when either of these holds:
     ///
     /// 1. The pipe's security descriptor names the user as owner.
-    /// 2. It names the Administrators group as owner, as for an elevated creator.
-    /// 3. GetNamedPipeServerProcessId; the server's token user is the same user.
+    /// 2. GetNamedPipeServerProcessId; the server's token user is the same user.
+    ///
+    /// Administrators as owner is not enough: an elevated process of any account
+    /// sets it, while the user's own elevated creator passes the second check.
     ///
     /// A rival who already owns the user's account can impersonate every one.
     /// That is the same boundary the user's own filesystem is on.
@@ -25,7 +27,7 @@ namespace Rensaren.Driver
         private const uint TokenQuery = 8;
 
         /// <summary>
-        /// Any one of three checks suffices; each one fails closed on its own exception.
+        /// Either check suffices; each one fails closed on its own exception.
         /// </summary>
         public static bool IsCurrentUser(NamedPipeClientStream pipe)
         {
@@ -33,10 +35,7 @@ namespace Rensaren.Driver
             {
                 // Without a user SID none of the checks can be made, so the pipe is refused.
                 if (current.User == null) return false;   // fail closed
-                SecurityIdentifier administrators = new SecurityIdentifier(
-                    WellKnownSidType.BuiltinAdministratorsSid, null);
                 return OwnerIs(pipe, current.User)
-                    || OwnerIs(pipe, administrators)
                     || ServerProcessUserIs(pipe, current.User);
             }
         }

@@ -7,7 +7,9 @@ using System.Security.Principal;
 namespace Rensaren.Driver {
     /// <summary>
     /// The client's half of the owner check: before a dialed pipe is trusted, it must belong to this
-    /// account, to Administrators, or be served by a process running under this account.
+    /// account, or be served by a process running under this account. Administrators as owner is not
+    /// enough: an elevated process of any account sets it, while this user's own elevated hub passes
+    /// on its process's user.
     /// </summary>
     internal static class PipeOwner {
         public static bool IsCurrentUser(NamedPipeClientStream pipe, string pipeName) {
@@ -18,12 +20,8 @@ namespace Rensaren.Driver {
                 // Without a user SID there is nothing to compare against, so the check fails
                 // rather than matching a null.
                 if (current.User == null) return false;
-                var administrators = new SecurityIdentifier(
-                    WellKnownSidType.BuiltinAdministratorsSid, null);
-                // Any one of the three conditions is enough; they are tried from cheapest to most
-                // expensive.
+                // Either condition is enough; the cheaper is tried first.
                 return OwnerIs(pipe, current.User)
-                    || OwnerIs(pipe, administrators)
                     || ServerProcessUserIs(pipe, current.User);
             }
         }
