@@ -82,8 +82,8 @@ namespace Rensaren.ExcelDriver {
         public string GetUndoSupertip(IRibbonControl control) {
             var edits = _host.ActiveEdits();
             var next = edits == null ? null : edits.History.Describe() as IDictionary<string, object>;
-            if (next == null) return Messages_.UndoNothing;
-            return string.Format(Messages_.UndoNext, next["label"], next["batches"]);
+            if (next == null) return UndoMessages.UndoNothing;
+            return string.Format(UndoMessages.UndoNext, next["label"], next["batches"]);
         }
 
         /// <summary>
@@ -95,12 +95,12 @@ namespace Rensaren.ExcelDriver {
             if (edits == null) return;
             var outcome = edits.Runner.Undo(false);
             if ((string)outcome["status"] == "conflict") {
-                if (MessageBox.Show(Messages_.UndoConflict, Caption, MessageBoxButtons.YesNo,
+                if (MessageBox.Show(UndoMessages.UndoConflict, Caption, MessageBoxButtons.YesNo,
                         MessageBoxIcon.Warning) != DialogResult.Yes) return;
                 outcome = edits.Runner.Undo(true);
             }
             if ((string)outcome["status"] == "partly_undone")
-                MessageBox.Show(Messages_.UndoPartly, Caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(UndoMessages.UndoPartly, Caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         /// <summary>

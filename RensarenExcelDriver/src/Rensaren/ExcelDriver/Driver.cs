@@ -44,7 +44,7 @@ namespace Rensaren.ExcelDriver {
 
 // The driver's operator-facing wording.
 namespace Rensaren.ExcelDriver {
-    internal static class Messages_ {
+    internal static class UndoMessages {
         /// <summary>
         /// Shown when an undo would overwrite later changes; the operator chooses whether to lose
         /// them.
