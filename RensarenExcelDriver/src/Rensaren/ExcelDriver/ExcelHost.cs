@@ -146,7 +146,7 @@ namespace Rensaren.ExcelDriver {
                 if (used != null) {
                     // Whole rows are read while the budget lasts, so a sheet cut short is cut at
                     // a row.
-                    int rows = (int)Math.Min(used.Rows, budget / used.Columns);
+                    int rows = Math.Min(used.Rows, budget / used.Columns);
                     cut = rows < used.Rows;
                     if (rows > 0) {
                         var part = new CellRange(used.FirstRow, used.FirstColumn, used.FirstRow + rows - 1, used.LastColumn);

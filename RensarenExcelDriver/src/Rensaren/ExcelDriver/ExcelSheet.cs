@@ -169,10 +169,9 @@ namespace Rensaren.ExcelDriver {
         }
 
         public void Sort(CellRange range, IList<SortKey> keys, bool hasHeader) {
-            var target = Range(range);
             // Range.Sort takes at most three keys; keys past the third are ignored. The second
             // key's slot is followed by the Type argument, hence the extra Missing.
-            target.Sort(
+            Range(range).Sort(
                 KeyOf(range, keys, 0), OrderOf(keys, 0),
                 KeyOf(range, keys, 1), System.Type.Missing, OrderOf(keys, 1),
                 KeyOf(range, keys, 2), OrderOf(keys, 2),
@@ -390,7 +389,7 @@ namespace Rensaren.ExcelDriver {
             }
             // Integers become doubles so formats read from cells compare equal to the doubles a
             // caller writes back.
-            return value is int ? (object)(double)(int)value : value;
+            return value is int ? (double)(int)value : value;
         }
 
         private static void SetKnown(object target, string property, object value) {

@@ -57,7 +57,7 @@ namespace Rensaren.ExcelDriver.Core {
 
         /// <summary>What the next undo takes back, or nothing when there is nothing to take back.</summary>
         public object Describe() {
-            return Last == null ? (object)null : new Dictionary<string, object> {
+            return Last == null ? null : new Dictionary<string, object> {
                 { "label", Last.Label }, { "batches", (double)Count }
             };
         }
