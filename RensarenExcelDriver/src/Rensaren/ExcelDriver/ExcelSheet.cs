@@ -229,15 +229,15 @@ namespace Rensaren.ExcelDriver {
             var conditions = Range(range).FormatConditions;
             object added;
             switch (rule.Kind) {
-                case "color_scale":
+                case ConditionalRule.ColorScale:
                     // A three colour scale; its colours are Excel's defaults and the rule's look
                     // is not applied.
                     added = conditions.AddColorScale(3);
                     break;
-                case "data_bar":
+                case ConditionalRule.DataBar:
                     added = conditions.AddDatabar();
                     break;
-                case "formula":
+                case ConditionalRule.Formula:
                     added = conditions.Add(Excel.XlFormatConditionType.xlExpression,
                         System.Type.Missing, rule.Value, System.Type.Missing,
                         System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing);

@@ -15,10 +15,10 @@ namespace Rensaren.ExcelDriver.Core
     public sealed class BatchRunner
     {
         /// <summary>The most cells one batch takes back.</summary>
-        private const long MaxCells = 100000;
+        private const long MaxCells = EditLimits.BatchCells;
 
         /// <summary>The most cells listed in one answer.</summary>
-        private const int MaxChangesReported = 30;
+        private const int MaxChangesReported = EditLimits.ReportedChanges;
 
         /// <summary>The workbook edited.</summary>
         private readonly IEditableBook _book;
@@ -57,7 +57,7 @@ namespace Rensaren.ExcelDriver.Core
                 int forbiddenAt = EditRequest.FirstForbidden(parameters, forbidden);
                 if (forbiddenAt >= 0)
                 {
-                    return Failed("rolled_back", forbiddenAt, "forbidden_by_product",
+                    return Failed("rolled_back", forbiddenAt, EditCodes.Forbidden,
                         "The product does not allow this operation", 0);
                 }
 
@@ -120,8 +120,6 @@ namespace Rensaren.ExcelDriver.Core
 
             if (!anyway)
             {
-                // Checked through before any of it is taken back, so that a batch
-                // in the way is not left half undone.
                 var conflicts = new List<object>();
                 // Every step is checked before any is restored, so a conflict found anywhere
                 // leaves the whole batch applied.
@@ -174,7 +172,7 @@ namespace Rensaren.ExcelDriver.Core
                 // later operations name the new sheet.
                 if (_book.Sheet(op.NewSheet) != null || !added.Add(op.NewSheet))
                 {
-                    throw new EditFailure("sheet_exists", "There is already a sheet named " + op.NewSheet);
+                    throw new EditFailure(EditCodes.SheetExists, "There is already a sheet named " + op.NewSheet);
                 }
             }
 
@@ -185,7 +183,7 @@ namespace Rensaren.ExcelDriver.Core
             IEditableSheet sheet = _book.Sheet(op.Sheet);
             if (sheet == null)
             {
-                throw new EditFailure("no_such_sheet", "No sheet named " + op.Sheet);
+                throw new EditFailure(EditCodes.NoSheet, "No sheet named " + op.Sheet);
             }
 
             // A pivot reads its source and puts its table on a new sheet, so a protected source
@@ -194,14 +192,14 @@ namespace Rensaren.ExcelDriver.Core
 
             if (sheet.Protected)
             {
-                throw new EditFailure("sheet_protected", "The sheet " + op.Sheet + " is protected");
+                throw new EditFailure(EditCodes.Protected, "The sheet " + op.Sheet + " is protected");
             }
 
             if (op.Kind == "pivot_edit")
             {
                 if (!sheet.HasPivot(op.PivotName))
                 {
-                    throw new EditFailure("no_such_pivot", "No pivot table named " + op.PivotName + " on " + op.Sheet);
+                    throw new EditFailure(EditCodes.NoPivot, "No pivot table named " + op.PivotName + " on " + op.Sheet);
                 }
                 return;
             }
@@ -212,7 +210,7 @@ namespace Rensaren.ExcelDriver.Core
 
             if (TakesSnapshot(op) && op.Range.Cells > MaxCells)
             {
-                throw new EditFailure("snapshot_too_large", Convert.ToString(op.Range) +
+                throw new EditFailure(EditCodes.TooLarge, Convert.ToString(op.Range) +
                     " is too large to take back: at most " + MaxCells + " cells at once");
             }
 
@@ -220,7 +218,7 @@ namespace Rensaren.ExcelDriver.Core
             {
                 if (sheet.HasArrayFormula(op.Range))
                 {
-                    throw new EditFailure("array_formula", Convert.ToString(op.Range) +
+                    throw new EditFailure(EditCodes.ArrayFormula, Convert.ToString(op.Range) +
                         " holds an array formula, which Excel changes only as a whole");
                 }
             }
@@ -363,7 +361,7 @@ namespace Rensaren.ExcelDriver.Core
                     // cells already fills it.
                     if (cells > MaxCells)
                     {
-                        throw new EditFailure("snapshot_too_large",
+                        throw new EditFailure(EditCodes.TooLarge,
                             "The batch is too large to take back: at most " + MaxCells + " cells at once");
                     }
 
@@ -414,7 +412,7 @@ namespace Rensaren.ExcelDriver.Core
                 EditFailure failure = error as EditFailure;
                 // Any failure that is not an EditFailure is one Excel raised, and is reported as
                 // "excel_refused".
-                string code = failure != null ? failure.Code : "excel_refused";
+                string code = failure != null ? failure.Code : EditCodes.Refused;
 
                 IDictionary<string, object> result = Failed(
                     notRestored.Count == 0 ? "rolled_back" : "rollback_failed",

@@ -76,8 +76,7 @@ namespace Rensaren.ExcelDriver.Core
         }
 
         /// <summary>
-        /// Counts toward nothing here; for a snapshot it is the size of the range, where the other
-        /// steps give 1.
+        /// For a snapshot it is the size of the range, where the other steps give 1.
         /// </summary>
         public long Cells
         {
@@ -214,7 +213,7 @@ namespace Rensaren.ExcelDriver.Core
             // With more than 5000 cells to put back, one write of the whole range comes first,
             // since cell-by-cell writes that many would be slow; the cells it left wrong are then
             // written one by one.
-            if (left.Count > 5000 && WriteWhole(sheet)) { left = Differences(sheet); }
+            if (left.Count > EditLimits.RestoreOneByOne && WriteWhole(sheet)) { left = Differences(sheet); }
 
             foreach (Tuple<int, int> cell in left)
             {
@@ -355,9 +354,9 @@ namespace Rensaren.ExcelDriver.Core
             {
                 // The count is shared across the whole recursion through ref, so the limit applies
                 // to the range as a whole, not to each branch.
-                if (++reads > 5000)
+                if (++reads > EditLimits.FormatReads)
                 {
-                    throw new EditFailure("snapshot_too_large",
+                    throw new EditFailure(EditCodes.TooLarge,
                         "The formatting of " + Convert.ToString(_range) +
                         " differs too much from cell to cell to take back. Ask for a " +
                         "smaller range");

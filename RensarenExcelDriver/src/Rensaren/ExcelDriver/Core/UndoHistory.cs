@@ -24,8 +24,8 @@ namespace Rensaren.ExcelDriver.Core {
         /// <summary>
         /// At most 30 batches are kept, and together they may hold at most 500000 cells.
         /// </summary>
-        private const int MaxDepth = 30;
-        private const long MaxCells = 500000;
+        private const int MaxDepth = EditLimits.HistoryBatches;
+        private const long MaxCells = EditLimits.HistoryCells;
 
         private readonly List<AppliedBatch> _batches = new List<AppliedBatch>();
 
