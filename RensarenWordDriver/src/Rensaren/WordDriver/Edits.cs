@@ -138,14 +138,14 @@ namespace Rensaren.WordDriver
             if (operation.After && last)
             {
                 // After the last paragraph the new one would carry on a title's face.
-                TitleLook look = Look(place.Paragraph);
+                TitleLook look = TitleLookOf(place.Paragraph);
                 way = LastParagraph.Decide(look.OutlineLevel < BodyTextLevel, true, onlyTracked);
                 if (way == LastParagraphWay.Refuse)
                     throw new Refusal(Changed, "the document ends with a title, and only tracked changes may be made here");
             }
             string style = StyleName(place.Paragraph);
             bool neighbourListed = neighbour.ListFormat.ListType != Word.WdListType.wdListNoNumbering;
-            TextLook around = Looks(neighbour);
+            TextLook around = TextLookOf(neighbour);
 
             // Before a paragraph the new one brings its own mark; after one it is typed at the end of its
             // text, mark first, so that it carries that paragraph's look and stays where it stands.
@@ -171,7 +171,7 @@ namespace Rensaren.WordDriver
                 });
             }
             Word.Range text = document.Range(written.Start, written.End - 1);
-            FitPlan fit = Fitting.Plan(Looks(text), around, onlyTracked);
+            FitPlan fit = Fitting.Plan(TextLookOf(text), around, onlyTracked);
             if (fit.Sets)
             {
                 Untracked(batch, untracked, delegate
@@ -535,12 +535,12 @@ namespace Rensaren.WordDriver
             return document.ProtectionType == Word.WdProtectionType.wdAllowOnlyRevisions;
         }
 
-        private static TitleLook Look(Word.Paragraph paragraph)
+        private static TitleLook TitleLookOf(Word.Paragraph paragraph)
         {
             return new TitleLook(StyleName(paragraph), paragraph.Alignment, (int)paragraph.OutlineLevel);
         }
 
-        private static TextLook Looks(Word.Range range)
+        private static TextLook TextLookOf(Word.Range range)
         {
             return new TextLook(range.Font.Name, range.Font.Size, range.LanguageID);
         }

@@ -83,12 +83,12 @@ namespace Rensaren.WordDriver {
         var complete = true;
         foreach (Word.Paragraph paragraph in document.Paragraphs) {
           var range = paragraph.Range;
-          bool fully_own;
+          bool holdsOwn;
           var text = EmptyParagraph.Reading(
-              OwnView(document, range, out fully_own), range.End - range.Start, () => InTable(range));
+              OwnView(document, range, out holdsOwn), range.End - range.Start, () => InTable(range));
           // A paragraph that is wholly the assistant's own and reads empty is kept as an
           // empty entry rather than left out.
-          if (text == null && fully_own
+          if (text == null && holdsOwn
             && OwnQuote.ReadsEmpty(Changes(range), range.End - range.Start - 1))
             text = "";
           if (text == null) continue;
@@ -102,7 +102,7 @@ namespace Rensaren.WordDriver {
             ["start"] = (double)range.Start,
             ["text"] = text
           };
-          if (fully_own) entry["own"] = true;
+          if (holdsOwn) entry["own"] = true;
           paragraphs.Add(entry);
           used += text.Length + ParagraphOverhead;
           if (!complete) break;

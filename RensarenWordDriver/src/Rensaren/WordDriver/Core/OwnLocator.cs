@@ -267,34 +267,34 @@ namespace Rensaren.WordDriver.Core
     }
 
     /// <summary>
-    /// Finds expected text in a reading, with the assistant's insertions left out of the comparison.
+    /// Finds expected text in a reading, with the hidden spans left out of the comparison.
     /// </summary>
     public static class TextLocator
     {
         /// <summary>Searches <paramref name="text"/> for <paramref name="expected"/>.</summary>
         /// <param name="text">The reading, positions counted by Word.</param>
-        /// <param name="inserted">The assistant's insertions, as Word counts them.</param>
+        /// <param name="hidden">The spans left out of the comparison, as Word counts them.</param>
         /// <param name="expected">The text it was shown.</param>
         /// <returns>Exactly one place, and where it is, or the reason it cannot be used.</returns>
-        public static Location Locate(string text, IList<Span> inserted, string expected)
+        public static Location Locate(string text, IList<Span> hidden, string expected)
         {
             StringBuilder matchable = new StringBuilder(text.Length);
             List<int> reportedAt = new List<int>(text.Length);
             for (int i = 0; i < text.Length; i++)
             {
-                // Each position is checked against every insertion span, which costs text length
+                // Each position is checked against every hidden span, which costs text length
                 // times span count.
-                if (Inside(inserted, i)) continue;
+                if (Inside(hidden, i)) continue;
                 matchable.Append(text[i]);
                 reportedAt.Add(i);
             }
             string remaining = matchable.ToString();
             // An empty expected text matches only a reading with no text of its own. If the
-            // reading's only text is insertions, the result is NotAlone.
+            // reading's only text is hidden, the result is NotAlone.
             if (expected.Length == 0)
             {
                 if (remaining.Length > 0) return new Location { Outcome = Located.NotEmpty };
-                // Empty apart from insertions: those are in the way.
+                // Empty apart from hidden text: that is in the way.
                 return new Location { Outcome = text.Length == 0 ? Located.Matched : Located.NotAlone, From = 0, To = 0 };
             }
             int at = remaining.IndexOf(expected, StringComparison.Ordinal);
@@ -305,9 +305,9 @@ namespace Rensaren.WordDriver.Core
                 return new Location { Outcome = Located.Ambiguous };
             int from = reportedAt[at];
             // The end maps back to one past the last matched character. With a 2-character
-            // insertion in the middle of a 5-character match, the result is from..from+7.
+            // hidden span in the middle of a 5-character match, the result is from..from+7.
             int to = reportedAt[at + expected.Length - 1] + 1;
-            // A match that spans insertions is not alone.
+            // A match that spans hidden text is not alone.
             return new Location { Outcome = to - from == expected.Length ? Located.Matched : Located.NotAlone, From = from, To = to };
         }
 

@@ -141,9 +141,9 @@ namespace Rensaren.WordDriver.Core
 
             // Comment marks are checked on the final extent, including any part that revoking
             // added.
-            foreach (int where in commentMarks)
+            foreach (int mark in commentMarks)
             {
-                if (where >= from && where < to)
+                if (mark >= from && mark < to)
                     return new OwnLocation { Code = "revision_in_the_way" };
             }
 

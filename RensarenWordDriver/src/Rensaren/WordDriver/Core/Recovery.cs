@@ -156,8 +156,8 @@ namespace Rensaren.WordDriver.Core
                 if (map == null)
                     return null;
 
-                object reference;
-                map.TryGetValue("pid", out reference);
+                object pid;
+                map.TryGetValue("pid", out pid);
                 object document;
                 map.TryGetValue("document", out document);
                 object choices;
@@ -166,7 +166,7 @@ namespace Rensaren.WordDriver.Core
                 IDictionary<string, object> settings = choices as IDictionary<string, object>;
                 // The process id has to parse as a number and the settings as an object, or the
                 // marker is skipped.
-                if (!(reference is double) || settings == null)
+                if (!(pid is double) || settings == null)
                     return null;
 
                 object startedText;
@@ -183,7 +183,7 @@ namespace Rensaren.WordDriver.Core
                 return new MarkerFile
                 {
                     Path = path,
-                    ProcessId = (int)(double)reference,
+                    ProcessId = (int)(double)pid,
                     Document = document as string,
                     Settings = settings,
                     StartedAt = startedAt
