@@ -76,10 +76,8 @@ namespace Rensaren.WordDriver
             // an address becomes a link. None of it the assistant's words.
             foreach (var option in AutoFormatOptions)
             {
-                // Copied to a local so each lambda keeps its own option name.
-                var name = option;
-                Add(name,
-                    () => Late(options, name), v => LateSet(options, name, v), false, false);
+                Add(option,
+                    () => Late(options, option), v => LateSet(options, option, v), false, false);
             }
         }
 
@@ -130,8 +128,7 @@ namespace Rensaren.WordDriver
                 {
                     var now = setting.Read();
                     // After a crashed session the live value may still be the assistant's, so the
-                    // original comes from the leftover marker when one exists for another owner
-                    // process.
+                    // original comes from the marker this process left behind, when there is one.
                     setting.Original = leftover == null ? now : leftover.Original(setting.Name, now, setting.Wanted, setting.PerDocument, name);
                     setting.Known = true;
                     recorded[setting.Name] = setting.Original;

@@ -94,8 +94,7 @@ namespace Rensaren.WordDriver
             }
             finally
             {
-                IList<string> unrestored = bracket.Leave();
-                batch.Unrestored = unrestored;
+                batch.Unrestored = bracket.Leave();
             }
             IDictionary<string, object> answer = Answer(status, status == "rolled_back" ? 0 : results.Count, failed,
                 status == "applied" ? results : new List<object>());

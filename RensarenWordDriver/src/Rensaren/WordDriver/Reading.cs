@@ -286,7 +286,7 @@ namespace Rensaren.WordDriver {
           // only its part here.
           if (from >= to) continue;   // touching boundary, not a member here
           changes.Add(new PendingChange(new Span(from - start, to - start),
-            revision.Author == "ИИ-ассистент", Kind((int)revision.Type)));
+            revision.Author == Bracket.Author, Kind((int)revision.Type)));
         } catch (COMException) {
           // The undescribed entry covers the whole paragraph, from 0 to its length. This ensures
           // an unreadable revision is never mistaken for the absence of one.
@@ -331,7 +331,7 @@ namespace Rensaren.WordDriver {
       bool truncated, skipped;
       var anchors = CommentAnchors(document, out truncated, out skipped);
       var comments = CommentListing.Describe(anchors, OurCommentBookmarks(document),
-        "ИИ-ассистент", Describe, maxChars, ref truncated);
+        Bracket.Author, Describe, maxChars, ref truncated);
       return new Dictionary<string, object> {
         ["comments"] = comments, ["truncated"] = truncated
       };
@@ -481,18 +481,12 @@ namespace Rensaren.WordDriver {
     // view, the markup mode, every reviewer visible and the revisions filter set to all
     // markup. A property the host refuses is left as the user has it and clears Pinned.
     internal sealed class PinnedView : IDisposable {
-      const int InlineRevisions = 1;    // WdRevisionsMode.wdInlineRevisions
-      const int MixedRevisions = 2;     // WdRevisionsMode.wdMixedRevisions
-      /// <summary>
-      /// This has the same value as MixedRevisions, but belongs to the revisions filter rather than
-      /// the markup mode.
-      /// </summary>
-      const int AllMarkup = 2;
+      const int AllMarkup = 2;          // WdRevisionsMarkup.wdRevisionsMarkupAll
 
       // Mixed markup for print, inline markup for reading.
-      readonly int _markupMode;
+      readonly Word.WdRevisionsMode _markupMode;
       // The application behind the document, so its ScreenUpdating state can be put back.
-      readonly Microsoft.Office.Interop.Word.Application _word;
+      readonly Word.Application _word;
       readonly bool _screenUpdating;
       // Whether every view property could be pinned.
       public bool Pinned { get; private set; }
@@ -500,7 +494,7 @@ namespace Rensaren.WordDriver {
       readonly List<Action> _restore = new List<Action>();
 
       public PinnedView(Word.Document document, bool forPrint = false) {
-        _markupMode = forPrint ? MixedRevisions : InlineRevisions;
+        _markupMode = forPrint ? Word.WdRevisionsMode.wdMixedRevisions : Word.WdRevisionsMode.wdInlineRevisions;
         _word = document.Application;
         // Captured before it is switched off, so Dispose can restore the user's own setting rather
         // than a forced true.
@@ -525,8 +519,7 @@ namespace Rensaren.WordDriver {
         Set(() => view.ShowInsertionsAndDeletions, v => view.ShowInsertionsAndDeletions = v, true);
         Set(() => view.RevisionsView, v => view.RevisionsView = v,
           Word.WdRevisionsView.wdRevisionsViewFinal);
-        Set(() => (int)view.MarkupMode, v => view.MarkupMode = (Word.WdRevisionsMode)v,
-          _markupMode);
+        Set(() => view.MarkupMode, v => view.MarkupMode = v, _markupMode);
         // Comment bodies shown.
         Set(() => view.ShowComments, v => view.ShowComments = v, true);
         // Changes by every author, not just the ones the user's filter shows.
@@ -534,8 +527,7 @@ namespace Rensaren.WordDriver {
           // Hiding one reviewer would hide that author's changes from every read. A failure to
           // enumerate reviewers clears Pinned but keeps the rest of the pin.
           foreach (Word.Reviewer reviewer in view.Reviewers) {
-            var one = reviewer;
-            Set(() => one.Visible, v => one.Visible = v, true);
+            Set(() => reviewer.Visible, v => reviewer.Visible = v, true);
           }
         } catch (Exception) {
           Pinned = false;
@@ -548,9 +540,9 @@ namespace Rensaren.WordDriver {
         catch (Exception) { return; }   // the property is not available here
         if (filter == null) return;
         Set(() => Convert.ToInt32(Late(filter, "Markup")),
-            v => LateSet(filter, "Markup", v), 2);   // wdFilterMarkupAll
+            v => LateSet(filter, "Markup", v), AllMarkup);
         Set(() => Convert.ToInt32(Late(filter, "View")),
-            v => LateSet(filter, "View", v), 0);     // wdFilterViewAll
+            v => LateSet(filter, "View", v), (int)Word.WdRevisionsView.wdRevisionsViewFinal);
       }
 
       static object Late(object target, string property) {

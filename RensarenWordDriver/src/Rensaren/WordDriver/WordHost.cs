@@ -53,7 +53,7 @@ namespace Rensaren.WordDriver
 
         public string ModalTitle()
         {
-            return ModalWindow.Find(Rensaren.Driver.Windows.OfThisProcess(), "OpusApp");
+            return ModalWindow.Find(Rensaren.Driver.Windows.OfThisProcess(), WordIdentity.FrameClass);
         }
 
         public object Execute(string method, object target, string key,

@@ -117,8 +117,7 @@ namespace Rensaren.WordDriver.Core
             if (!Directory.Exists(directory))
                 return orphans;
 
-            string[] paths = Directory.GetFiles(directory, MarkerPattern);
-            foreach (string path in paths)
+            foreach (string path in Directory.GetFiles(directory, MarkerPattern))
             {
                 MarkerFile marker = Read(path);
                 if (marker == null)
