@@ -39,10 +39,8 @@ namespace Rensaren.PowerPointDriver {
         public static object Template(Presentation deck) {
             List<object> masters = new List<object>();
             foreach (Design design in deck.Designs) {
-                // Each pass gets its own copy for the lambda, so the read is tied to this design.
-                Design one = design;
                 masters.Add(Attempt(
-                    () => (object)Master(one),
+                    () => Master(design),
                     Unreadable("name", "")));
             }
             // The slide size is read without a fallback, so a failure here fails the whole
@@ -62,12 +60,11 @@ namespace Rensaren.PowerPointDriver {
             Master master = design.SlideMaster;
             List<object> layouts = new List<object>();
             foreach (CustomLayout custom in master.CustomLayouts) {
-                CustomLayout one = custom;
                 layouts.Add(Attempt(
-                    () => (object)new Dictionary<string, object> {
-                        { "index", (double)one.Index },
-                        { "name", one.Name },
-                        { "placeholders", Placeholders(one.Shapes) },
+                    () => new Dictionary<string, object> {
+                        { "index", (double)custom.Index },
+                        { "name", custom.Name },
+                        { "placeholders", Placeholders(custom.Shapes) },
                     },
                     Unreadable("name", "")));
             }
@@ -137,7 +134,7 @@ namespace Rensaren.PowerPointDriver {
             Slide slide = FindSlide(deck, Parameters.Int(parameters, "slideId", 0));
             // The asked size goes through SlideImageSize.Side before use, and each halving below
             // goes through it again.
-            int side = SlideImageSize.Side(Parameters.Int(parameters, "maxSide", 1280));
+            int side = SlideImageSize.Side(Parameters.Int(parameters, "maxSide", SlideImageSize.DefaultSide));
             float slideWidth = deck.PageSetup.SlideWidth;
             float slideHeight = deck.PageSetup.SlideHeight;
 
@@ -154,7 +151,7 @@ namespace Rensaren.PowerPointDriver {
                     byte[] bytes = File.ReadAllBytes(file);
                     // The limit is 4 MiB of PNG bytes before base-64, which makes the text about a
                     // third larger.
-                    if (bytes.Length <= 4 * 1024 * 1024) {
+                    if (bytes.Length <= SlideImageSize.MaxBytes) {
                         return new Dictionary<string, object> {
                             { "mimeType", "image/png" },
                             { "width", (double)width },
@@ -164,7 +161,7 @@ namespace Rensaren.PowerPointDriver {
                     }
                     // This check comes before halving, so the export at the smallest size is tried
                     // once before the refusal.
-                    if (side <= 256)
+                    if (side <= SlideImageSize.SmallestSide)
                         throw new HubRequestException(-32000, "The slide image is too large even at the smallest size", null);
                     side = SlideImageSize.Side(side / 2);
                 }

@@ -50,35 +50,35 @@ namespace Rensaren.PowerPointDriver.Core {
             int chartType;
             string asked = operation.Text("chartType");
             if (!Types.TryGetValue(asked, out chartType))
-                throw new EditRefused("invalid_operation", "Unknown chartType " + asked);
+                throw new EditRefused(EditCodes.Invalid, "Unknown chartType " + asked);
             List<object> categories = new List<object>();
             foreach (object category in operation.List("categories"))
                 categories.Add(Category(category, asked == Scatter));
             if (categories.Count > MaxCategories)
-                throw new EditRefused("invalid_operation", "A chart holds at most " + MaxCategories + " categories");
+                throw new EditRefused(EditCodes.Invalid, "A chart holds at most " + MaxCategories + " categories");
             List<string> names = new List<string>();
             List<IList<double>> columns = new List<IList<double>>();
             IList<object> series = operation.List("series");
             // The series count is checked before any series is read, so an oversized list is
             // refused early.
             if (series.Count > MaxSeries)
-                throw new EditRefused("invalid_operation", "A chart holds at most " + MaxSeries + " series");
+                throw new EditRefused(EditCodes.Invalid, "A chart holds at most " + MaxSeries + " series");
             foreach (object entry in series) {
                 IDictionary<string, object> one = entry as IDictionary<string, object>;
                 if (one == null)
-                    throw new EditRefused("invalid_operation", "Each series must have a name and values");
+                    throw new EditRefused(EditCodes.Invalid, "Each series must have a name and values");
                 EditOperation block = new EditOperation(one);
                 names.Add(block.Text("name"));
                 List<double> values = new List<double>();
                 foreach (object value in block.List("values")) {
                     if (!(value is double))
-                        throw new EditRefused("invalid_operation", "Series values must be numbers");
+                        throw new EditRefused(EditCodes.Invalid, "Series values must be numbers");
                     values.Add((double)value);
                 }
                 // Every series must have exactly one value per category, so the data forms a full
                 // rectangle.
                 if (values.Count != categories.Count)
-                    throw new EditRefused("invalid_operation", "Each series needs one value per category");
+                    throw new EditRefused(EditCodes.Invalid, "Each series needs one value per category");
                 columns.Add(values);
             }
             return new ChartRequest {
@@ -96,7 +96,7 @@ namespace Rensaren.PowerPointDriver.Core {
             if (!numeric) return text;
             double number;
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number)) return number;
-            throw new EditRefused("invalid_operation", "A scatter chart's categories must be numbers");
+            throw new EditRefused(EditCodes.Invalid, "A scatter chart's categories must be numbers");
         }
 
         /// <summary>
@@ -176,36 +176,36 @@ namespace Rensaren.PowerPointDriver.Core {
                 if (request.Title != null) steps.SetTitle(request.Title);
                 done = true;
             } finally {
-                Exception close = null;
+                Exception closeFailure = null;
                 if (started) {
                     try {
                         // The workbook is closed on both success and failure, so no Excel instance
                         // is left running.
                         steps.CloseBook();
-                    } catch (Exception whyClosed) {
-                        close = whyClosed;
+                    } catch (Exception failure) {
+                        closeFailure = failure;
                     }
                 }
                 // A close failure is reported only when the chart was made; on failure the
                 // original error is kept.
-                if (done && close != null)
-                    throw new EditRefused("chart_failed",
-                        "The chart was made but its data workbook did not close: " + close.Message);
+                if (done && closeFailure != null)
+                    throw new EditRefused(EditCodes.ChartFailed,
+                        "The chart was made but its data workbook did not close: " + closeFailure.Message);
                 // A half-made chart is removed; if the removal also fails, that refusal replaces
                 // the original error.
                 if (started && !done) {
                     try {
                         steps.RemoveChart();
-                    } catch (Exception removed) {
-                        throw new EditRefused("chart_failed",
-                            "The chart failed and a half-made chart stayed on the slide: " + removed.Message);
+                    } catch (Exception removeFailure) {
+                        throw new EditRefused(EditCodes.ChartFailed,
+                            "The chart failed and a half-made chart stayed on the slide: " + removeFailure.Message);
                     }
                 }
             }
         }
 
         private static void Check(Func<bool> outOfTime) {
-            if (outOfTime()) throw new EditRefused("timed_out", "The chart's data workbook took too long");
+            if (outOfTime()) throw new EditRefused(EditCodes.TimedOut, "The chart's data workbook took too long");
         }
     }
 }

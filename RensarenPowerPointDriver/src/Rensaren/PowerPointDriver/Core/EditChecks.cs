@@ -24,19 +24,19 @@ namespace Rensaren.PowerPointDriver.Core
             // The path is split on both separators and any ".." segment is refused, so a path
             // cannot climb out of the folder it names.
             if (!absolute || Array.IndexOf(p.Split('\\', '/'), "..") >= 0)
-                throw new EditRefused("invalid_operation", "A picture must be a file on this computer, given by its full path");
+                throw new EditRefused(EditCodes.Invalid, "A picture must be a file on this computer, given by its full path");
             var dot = p.LastIndexOf('.');
             // Only the text after the last dot counts, in any case: "a.PNG" passes, while
             // "a.png.exe" and a name with no dot are refused.
             if (dot < 0 || !PictureExtensions.Contains(p.Substring(dot)))
-                throw new EditRefused("invalid_operation", "A picture must be a PNG, JPEG, GIF, BMP or TIFF file");
+                throw new EditRefused(EditCodes.Invalid, "A picture must be a PNG, JPEG, GIF, BMP or TIFF file");
         }
 
         /// A shape's width and height are greater than zero.
         public static void Size(double width, double height)
         {
             if (width <= 0 || height <= 0)
-                throw new EditRefused("invalid_operation", "Width and height must be positive");
+                throw new EditRefused(EditCodes.Invalid, "Width and height must be positive");
         }
 
         /// How often a quoted text occurs in the text the person saw.
@@ -60,20 +60,20 @@ namespace Rensaren.PowerPointDriver.Core
             // This check runs before any row is read, so an oversized table is refused without
             // walking its cells.
             if (rows.Count > MaxTableRows)
-                throw new EditRefused("invalid_operation", "A table holds at most " + MaxTableRows + " rows");
+                throw new EditRefused(EditCodes.Invalid, "A table holds at most " + MaxTableRows + " rows");
             var result = new List<IList<string>>();
             int width = -1;
             foreach (var r in rows)
             {
                 var row = r as IList<object>;
                 if (row == null || row.Count == 0)
-                    throw new EditRefused("invalid_operation", "Each table row must be a non-empty list");
+                    throw new EditRefused(EditCodes.Invalid, "Each table row must be a non-empty list");
                 if (row.Count > MaxTableColumns)
-                    throw new EditRefused("invalid_operation", "A table holds at most " + MaxTableColumns + " columns");
+                    throw new EditRefused(EditCodes.Invalid, "A table holds at most " + MaxTableColumns + " columns");
                 // The first row fixes the width and every later row must match it, so the result
                 // is always a rectangle.
                 if (width >= 0 && row.Count != width)
-                    throw new EditRefused("invalid_operation", "All table rows must have the same number of cells");
+                    throw new EditRefused(EditCodes.Invalid, "All table rows must have the same number of cells");
                 width = row.Count;
                 var cells = new List<string>();
                 // A cell that is not a string is written as JSON text, so a number or a boolean

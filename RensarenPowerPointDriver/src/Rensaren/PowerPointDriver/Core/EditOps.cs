@@ -70,7 +70,7 @@ namespace Rensaren.PowerPointDriver.Core {
         public string Text(string name) {
             object value;
             if (_fields.TryGetValue(name, out value) && value is string) return (string)value;
-            throw new EditRefused("invalid_operation", Op + " needs the text field " + name);
+            throw new EditRefused(EditCodes.Invalid, Op + " needs the text field " + name);
         }
 
         public string OptionalText(string name) {
@@ -83,7 +83,7 @@ namespace Rensaren.PowerPointDriver.Core {
             // Numbers arrive as doubles; NaN and infinity are refused here.
             if (_fields.TryGetValue(name, out value) && value is double
                 && !double.IsNaN((double)value) && !double.IsInfinity((double)value)) return (double)value;
-            throw new EditRefused("invalid_operation", Op + " needs the number " + name);
+            throw new EditRefused(EditCodes.Invalid, Op + " needs the number " + name);
         }
 
         public double? OptionalNumber(string name) {
@@ -95,7 +95,7 @@ namespace Rensaren.PowerPointDriver.Core {
             // For example, 2.5 is refused and 3.0 gives 3; values outside the int range are
             // refused before the cast.
             if (value != Math.Floor(value) || value < int.MinValue || value > int.MaxValue)
-                throw new EditRefused("invalid_operation", Op + ": " + name + " must be a whole number");
+                throw new EditRefused(EditCodes.Invalid, Op + ": " + name + " must be a whole number");
             return (int)value;
         }
 
@@ -107,7 +107,7 @@ namespace Rensaren.PowerPointDriver.Core {
             object value;
             if (!_fields.TryGetValue(name, out value) || value == null) return null;
             if (value is bool) return (bool)value;
-            throw new EditRefused("invalid_operation", Op + ": " + name + " must be true or false");
+            throw new EditRefused(EditCodes.Invalid, Op + ": " + name + " must be true or false");
         }
 
         public IList<object> List(string name) {
@@ -116,7 +116,7 @@ namespace Rensaren.PowerPointDriver.Core {
             // An empty list is refused the same way as a missing one, so callers always get at
             // least one item.
             if (list == null || list.Count == 0)
-                throw new EditRefused("invalid_operation", Op + " needs the list " + name);
+                throw new EditRefused(EditCodes.Invalid, Op + " needs the list " + name);
             return list;
         }
     }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Rensaren.PowerPointDriver.Core
 {
     /// The person's own words on PowerPoint's «Undo» button, and what they are made of —
-    /// the contract's `presentation.edit.apply_plan`, parsed apart from PowerPoint.
+    /// the contract's `presentation.edit`, parsed apart from PowerPoint.
     public sealed class EditPlan
     {
         /// The contract's limit on one batch.
@@ -35,16 +35,16 @@ namespace Rensaren.PowerPointDriver.Core
             // A missing key, a value that is not a list, and an empty list all give the same
             // refusal, so a plan always holds between one and MaxOperations operations.
             if (list == null || list.Count == 0)
-                throw new EditRefused("invalid_operation", "operations must be a non-empty list");
+                throw new EditRefused(EditCodes.Invalid, "operations must be a non-empty list");
             if (list.Count > MaxOperations)
-                throw new EditRefused("invalid_operation", "A batch holds at most " + MaxOperations + " operations");
+                throw new EditRefused(EditCodes.Invalid, "A batch holds at most " + MaxOperations + " operations");
             var parsed = new List<EditOperation>();
             foreach (var o in list)
             {
                 var obj = o as IDictionary<string, object>;
                 // Each element must be an object; one bad element refuses the whole plan before
                 // any operation is built.
-                if (obj == null) throw new EditRefused("invalid_operation", "Each operation must be an object");
+                if (obj == null) throw new EditRefused(EditCodes.Invalid, "Each operation must be an object");
                 parsed.Add(new EditOperation(obj));
             }
             return new EditPlan(label as string ?? "", parsed);

@@ -28,12 +28,12 @@ namespace Rensaren.PowerPointDriver.Core
             catch (EditRefused refused) { return Failure(refused.Code, 0, refused.Message, new List<object>(), undo); }
             var switched = plan.FirstForbidden(forbidden);
             if (switched != null)
-                return Failure("forbidden_by_product", 0, switched + " is forbidden by the product", new List<object>(), undo);
+                return Failure(EditCodes.Forbidden, 0, switched + " is forbidden by the product", new List<object>(), undo);
             // Every name is checked before the Undo group opens: a misspelt operation would
             // open it and then refuse, leaving a group that undoes nothing.
-            foreach (var unknown in plan.Operations)
-                if (unknown.Op == null || !EditOps.All.Contains(unknown.Op))
-                    return Failure("invalid_operation", plan.Operations.IndexOf(unknown), "Unknown operation " + (unknown.Op ?? "(none)"), new List<object>(), undo);
+            foreach (var operation in plan.Operations)
+                if (operation.Op == null || !EditOps.All.Contains(operation.Op))
+                    return Failure(EditCodes.Invalid, plan.Operations.IndexOf(operation), "Unknown operation " + (operation.Op ?? "(none)"), new List<object>(), undo);
 
             // From here on every return goes through Failure or Receipt, which report what was
             // applied since the group opened.
@@ -41,16 +41,16 @@ namespace Rensaren.PowerPointDriver.Core
             var applied = new List<object>();
             for (int index = 0; index < plan.Operations.Count; index++)
             {
-                var limit = plan.Operations[index].Op == "add_chart" ? LastChartStart : BatchTime;
+                var limit = plan.Operations[index].Op == EditOps.AddChart ? LastChartStart : BatchTime;
                 // The clock is checked before each operation, never during one, so an operation
                 // that has started always runs to its end.
                 if (elapsed() > limit)
-                    return Failure("timed_out", index, "The batch ran out of time before this operation", applied, undo);
+                    return Failure(EditCodes.TimedOut, index, "The batch ran out of time before this operation", applied, undo);
                 var dialog = dialogTitle();
                 // A dialog that opens between operations stops the batch; the operations already
                 // applied are kept and reported.
                 if (dialog != null)
-                    return Failure("editor_modal", index, "PowerPoint opened the dialog «" + dialog + "»; the person must close it", applied, undo);
+                    return Failure(EditCodes.Modal, index, "PowerPoint opened the dialog «" + dialog + "»; the person must close it", applied, undo);
                 try
                 {
                     var result = editor.Apply(plan.Operations[index]);
@@ -67,17 +67,17 @@ namespace Rensaren.PowerPointDriver.Core
                 {
                     // Any other exception is reported with its message rather than thrown, so the
                     // caller always receives a receipt.
-                    return Failure("editor_failed", index, ex.Message, applied, undo);
+                    return Failure(EditCodes.EditorFailed, index, ex.Message, applied, undo);
                 }
             }
-            return Receipt("applied", applied, undo);
+            return Receipt(EditCodes.Applied, applied, undo);
         }
 
         private static IDictionary<string, object> Failure(string code, int index, string message, IList<object> applied, IUndoBoundary undo)
         {
             // With nothing applied the status is the failure code itself; once something has been
             // applied, the status is "stopped" and the applied list is kept.
-            var receipt = Receipt(applied.Count == 0 ? code : "stopped", applied, undo);
+            var receipt = Receipt(applied.Count == 0 ? code : EditCodes.Stopped, applied, undo);
             // The index is sent as a double, like every other number in these replies.
             receipt["failed"] = new Dictionary<string, object> { { "index", (double)index }, { "code", code }, { "message", message } };
             return receipt;

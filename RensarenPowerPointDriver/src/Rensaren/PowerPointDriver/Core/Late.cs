@@ -7,16 +7,13 @@ namespace Rensaren.PowerPointDriver.Core
     /// is built against — a linked-in participant's DispId was fixed when it was compiled.
     public static class Late
     {
-        /// <summary>
-        /// Read repeats the flags that Get passes directly.
-        /// </summary>
         const BindingFlags Read = BindingFlags.InvokeMethod | BindingFlags.GetProperty;
 
         public static object Get(object target, string name, params object[] arguments)
         {
             // With both flags set, the same name can be reached whether PowerPoint exposes it as a
             // method or as a property.
-            return Invoke(target, name, BindingFlags.InvokeMethod | BindingFlags.GetProperty, arguments);
+            return Invoke(target, name, Read, arguments);
         }
 
         public static int Int(object target, string name) { return Convert.ToInt32(Get(target, name)); }

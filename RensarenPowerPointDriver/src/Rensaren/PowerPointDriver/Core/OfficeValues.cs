@@ -29,7 +29,7 @@ namespace Rensaren.PowerPointDriver.Core
                 case "oval": return 9;
                 case "right_arrow": return 33;
                 case "chevron": return 52;
-                default: throw new EditRefused("invalid_operation", "Unknown shape kind " + kind);
+                default: throw new EditRefused(EditCodes.Invalid, "Unknown shape kind " + kind);
             }
         }
     }

@@ -28,11 +28,11 @@ namespace Rensaren.PowerPointDriver.Core
         public static void CheckQuote(string quote)
         {
             if (quote.Length == 0)
-                throw new EditRefused("invalid_operation", "replace_text needs a quote of the text to change; use set_text for a whole shape");
+                throw new EditRefused(EditCodes.Invalid, "replace_text needs a quote of the text to change; use set_text for a whole shape");
             // Both newline characters are refused, because either form would cross a paragraph
             // once converted.
             if (quote.IndexOf('\n') >= 0 || quote.IndexOf('\r') >= 0)
-                throw new EditRefused("invalid_operation", "A quote must stay within one paragraph");
+                throw new EditRefused(EditCodes.Invalid, "A quote must stay within one paragraph");
         }
     }
 }
