@@ -6,7 +6,7 @@ using System.Linq;
 using Xunit;
 
 namespace Rensaren.PowerPoint.Tests {
-    /// <summary>Issue 7's jobs: presentation.edit through the add-in as PowerPoint's stand-in loads it.</summary>
+    /// <summary>The editing jobs: presentation.edit through the add-in as PowerPoint's stand-in loads it.</summary>
     [Collection("PowerPoint")]
     public sealed class EditJobs {
         private static int _decks;

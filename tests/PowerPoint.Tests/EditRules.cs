@@ -6,7 +6,7 @@ using Rensaren.PowerPointDriver.Core;
 using Xunit;
 
 namespace Rensaren.PowerPoint.Tests {
-    /// <summary>The rules issue 7's edits rest on, apart from PowerPoint.</summary>
+    /// <summary>The rules the edits rest on, apart from PowerPoint.</summary>
     public sealed class EditRules {
         private sealed class Editor : IDeckEditor {
             public IDictionary<string, object> Apply(EditOperation operation) {

@@ -7,7 +7,7 @@ using Rensaren.Driver;
 using Xunit;
 
 namespace Rensaren.PowerPoint.Tests {
-    /// <summary>Issue 6's jobs, each through the add-in as PowerPoint's stand-in loads it.</summary>
+    /// <summary>The reading jobs, each through the add-in as PowerPoint's stand-in loads it.</summary>
     [Collection("PowerPoint")]
     public sealed class ReadingJobs {
         private readonly Office _office;

@@ -5,7 +5,7 @@ using Rensaren.PowerPointDriver.Core;
 using Xunit;
 
 namespace Rensaren.PowerPoint.Tests {
-    /// <summary>The rules issue 6's reads rest on.</summary>
+    /// <summary>The rules the reads rest on.</summary>
     public sealed class ReadingRules {
         private static IDictionary<string, object> Window(int count, string text, Dictionary<string, object> parameters, Func<bool> outOfTime = null) {
             return SlideWindow.Read(count, parameters,
