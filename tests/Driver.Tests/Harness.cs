@@ -37,7 +37,7 @@ namespace Rensaren.Driver.Tests {
             IDictionary<string, object> parameters, IList<string> forbidden) {
             if (method == "test.fail") throw new InvalidOperationException("broken");
             if (method != "test.echo") throw DriverConnection.UnknownMethod();
-            return new Dictionary<string, object> { { "title", ((TrackedDocument)Documents.Find(d => d.Handle == document)).Title },
+            return new Dictionary<string, object> { { "title", Documents.Find(d => d.Handle == document).Title },
                 { "params", parameters }, { "forbidden", forbidden } };
         }
     }

@@ -36,7 +36,7 @@ namespace Rensaren.Driver {
         public string Version {
             get {
                 // Without the attribute the hello reports "0.0.0" rather than failing.
-                var informational = _assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>();
+                var informational = _assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
                 return informational != null ? informational.InformationalVersion : "0.0.0";
             }
         }
@@ -100,8 +100,8 @@ namespace Rensaren.Driver {
             // Before Connect there is no connection, so the label shows the not-connected state
             // with no version refusal and no warning.
             if (Connection == null)
-                return Rensaren.Driver.Core.Messages.StatusLabel(Rensaren.Driver.Core.ConnectionState.NotConnected, false, false);
-            return Rensaren.Driver.Core.Messages.StatusLabel(
+                return Messages.StatusLabel(ConnectionState.NotConnected, false, false);
+            return Messages.StatusLabel(
                 Connection.State, Connection.RefusedForVersion, Connection.Warning != null);
         }
 
@@ -120,12 +120,12 @@ namespace Rensaren.Driver {
             // Connect stays enabled after Refused or NotFound, so the user can retry; only a live
             // or pending session disables it.
             return Connection != null
-                && Connection.State != Rensaren.Driver.Core.ConnectionState.Connected
-                && Connection.State != Rensaren.Driver.Core.ConnectionState.Connecting;
+                && Connection.State != ConnectionState.Connected
+                && Connection.State != ConnectionState.Connecting;
         }
 
         public bool DisconnectEnabled() {
-            return Connection != null && Connection.State == Rensaren.Driver.Core.ConnectionState.Connected;
+            return Connection != null && Connection.State == ConnectionState.Connected;
         }
 
         public void PressConnect() {

@@ -4,8 +4,7 @@ using System.Windows.Forms;
 namespace Rensaren.Driver {
     /// <summary>
     /// A one-second settle: every Restart starts the wait over, and once it runs out without
-    /// another restart the look runs once. Pure timer policy, so it lives here to be tested rather
-    /// than in the Windows-bound driver file.
+    /// another restart the look runs once.
     /// </summary>
     internal sealed class CloseSettle {
         private readonly Timer _timer;

@@ -67,7 +67,7 @@ namespace Rensaren.Driver.Core {
 
         /// <summary>
         /// The unsupported document the status row is disclosing, or null — the one condition that
-        /// overrides Message. Hosts that never set it behave exactly as they did before.
+        /// overrides Message.
         /// </summary>
         public string Warning { get; private set; }
 
@@ -102,7 +102,7 @@ namespace Rensaren.Driver.Core {
             var tracker = new DocumentTracker();
             var hello = HubClient.HelloParams(_host.Identity, _version,
                 tracker.Snapshot(_host.OpenDocuments(true), _host.ActiveDocument()));
-            global::System.Threading.Tasks.Task.Run(() => Open(hello))
+            Task.Run(() => Open(hello))
                 .ContinueWith(task => {
                     // If marshalling fails, the add-in is shutting down, and an opened client
                     // would otherwise be leaked.
@@ -154,21 +154,21 @@ namespace Rensaren.Driver.Core {
             }
         }
 
-        private static void Discard(global::System.Threading.Tasks.Task<Tuple<HubClient, HelloOutcome>> task) {
+        private static void Discard(Task<Tuple<HubClient, HelloOutcome>> task) {
             // Faulted or canceled tasks carry no client, so there is nothing to dispose.
-            if (task.Status == global::System.Threading.Tasks.TaskStatus.RanToCompletion && task.Result != null)
+            if (task.Status == TaskStatus.RanToCompletion && task.Result != null)
                 task.Result.Item1.Dispose();
         }
 
         private void Finish(
-            global::System.Threading.Tasks.Task<Tuple<HubClient, HelloOutcome>> task, DocumentTracker tracker, int attempt) {
+            Task<Tuple<HubClient, HelloOutcome>> task, DocumentTracker tracker, int attempt) {
             // Guards against a Disconnect or a newer Connect that happened while the hello was in
             // flight.
             if (attempt != _attempt || State != ConnectionState.Connecting) {
                 Discard(task);   // Disconnected meanwhile
                 return;
             }
-            var opened = task.Status == global::System.Threading.Tasks.TaskStatus.RanToCompletion ? task.Result : null;
+            var opened = task.Status == TaskStatus.RanToCompletion ? task.Result : null;
             if (opened == null) {
                 SetState(ConnectionState.NotFound, "Rensaren не найден. Запустите Rensaren, войдите и нажмите «Подключиться» ещё раз.");
                 return;

@@ -37,7 +37,7 @@ namespace Rensaren.Driver.Core {
     }
 
     /// <summary>
-    /// Endpoint discovery, one place for both drivers. The file is
+    /// Endpoint discovery, one place for all three drivers. The file is
     /// versioned and unauthenticated, so anything that reads it must survive it being absent,
     /// empty, malformed, or pointing at a protocol it does not speak.
     /// </summary>
