@@ -14,12 +14,6 @@ namespace Rensaren.ExcelDriver.Core
     /// </summary>
     public sealed class BatchRunner
     {
-        /// <summary>The most cells one batch takes back.</summary>
-        private const long MaxCells = EditLimits.BatchCells;
-
-        /// <summary>The most cells listed in one answer.</summary>
-        private const int MaxChangesReported = EditLimits.ReportedChanges;
-
         /// <summary>The workbook edited.</summary>
         private readonly IEditableBook _book;
 
@@ -132,7 +126,7 @@ namespace Rensaren.ExcelDriver.Core
                         { "status", "conflict" },
                         { "label", batch.Label },
                         { "count", (double)conflicts.Count },
-                        { "cells", conflicts.Take(MaxChangesReported).ToList() }
+                        { "cells", conflicts.Take(EditLimits.ReportedChanges).ToList() }
                     };
                 }
             }
@@ -208,10 +202,10 @@ namespace Rensaren.ExcelDriver.Core
             // rows that hold something.
             if (op.Kind == "sort") { op.Range = Within(sheet, op.Range); }
 
-            if (TakesSnapshot(op) && op.Range.Cells > MaxCells)
+            if (TakesSnapshot(op) && op.Range.Cells > EditLimits.BatchCells)
             {
                 throw new EditFailure(EditCodes.TooLarge, Convert.ToString(op.Range) +
-                    " is too large to take back: at most " + MaxCells + " cells at once");
+                    " is too large to take back: at most " + EditLimits.BatchCells + " cells at once");
             }
 
             if (op.Kind == "write" || op.Kind == "clear" || op.Kind == "sort")
@@ -359,10 +353,10 @@ namespace Rensaren.ExcelDriver.Core
                     cells += op.Range.Cells;
                     // The total is across all operations of the batch; one snapshot of 100000
                     // cells already fills it.
-                    if (cells > MaxCells)
+                    if (cells > EditLimits.BatchCells)
                     {
                         throw new EditFailure(EditCodes.TooLarge,
-                            "The batch is too large to take back: at most " + MaxCells + " cells at once");
+                            "The batch is too large to take back: at most " + EditLimits.BatchCells + " cells at once");
                     }
 
                     snapshots.Add(new KeyValuePair<EditOp, CellsStep>(op,
@@ -452,7 +446,7 @@ namespace Rensaren.ExcelDriver.Core
                     step.Value.Settled(sheet);
                     if (step.Key.Kind == "write" || step.Key.Kind == "clear")
                     {
-                        // Only writes and clears are reported, up to MaxChangesReported cells
+                        // Only writes and clears are reported, up to EditLimits.ReportedChanges cells
                         // across the whole batch.
                         Report(step.Value, sheet, step.Key, changes);
                     }
@@ -496,10 +490,10 @@ namespace Rensaren.ExcelDriver.Core
             object[,] formulas = sheet.Formulas(op.Range);
 
             // The limit is checked in both loops, so no more cells are read once the list holds
-            // MaxChangesReported.
-            for (int row = 0; row < op.Range.Rows && changes.Count < MaxChangesReported; row++)
+            // EditLimits.ReportedChanges.
+            for (int row = 0; row < op.Range.Rows && changes.Count < EditLimits.ReportedChanges; row++)
             {
-                for (int column = 0; column < op.Range.Columns && changes.Count < MaxChangesReported; column++)
+                for (int column = 0; column < op.Range.Columns && changes.Count < EditLimits.ReportedChanges; column++)
                 {
                     if (CellsStep.Same(values[row, column], formulas[row, column],
                                        step.Values[row, column], step.Formulas[row, column])) { continue; }
@@ -608,7 +602,7 @@ namespace Rensaren.ExcelDriver.Core
                 { "status", "needs_confirmation" },
                 { "applied", 0d },
                 { "overwrites", (double)overwrites.Count },
-                { "cells", overwrites.Take(MaxChangesReported).ToList() },
+                { "cells", overwrites.Take(EditLimits.ReportedOverwrites).ToList() },
                 { "noUndo", kept },
                 { "failed", null }
             };

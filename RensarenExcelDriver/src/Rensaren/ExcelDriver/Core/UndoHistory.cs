@@ -21,12 +21,6 @@ namespace Rensaren.ExcelDriver.Core {
 
     /// <summary>Depth and size limit on the undo history, and the description of what undo would do.</summary>
     public sealed class UndoHistory {
-        /// <summary>
-        /// At most 30 batches are kept, and together they may hold at most 500000 cells.
-        /// </summary>
-        private const int MaxDepth = EditLimits.HistoryBatches;
-        private const long MaxCells = EditLimits.HistoryCells;
-
         private readonly List<AppliedBatch> _batches = new List<AppliedBatch>();
 
         public int Count { get { return _batches.Count; } }
@@ -42,8 +36,8 @@ namespace Rensaren.ExcelDriver.Core {
             int dropped = 0;
             // The newest batch is never dropped, so one batch over 500000 cells stays alone in the
             // history.
-            while (_batches.Count > 1 && (_batches.Count > MaxDepth
-                                           || _batches.Sum(one => one.Cells) > MaxCells)) {
+            while (_batches.Count > 1 && (_batches.Count > EditLimits.HistoryBatches
+                                           || _batches.Sum(one => one.Cells) > EditLimits.HistoryCells)) {
                 _batches.RemoveAt(0);
                 dropped++;
             }
